@@ -1,0 +1,42 @@
+namespace TELTATRO.Messaging.Core.Serialization
+{
+    using System;
+    using System.Collections.Generic;
+    using Newtonsoft.Json;
+
+    public class StackConverter<TStack, WorkflowTask> : JsonConverter<TStack> where TStack : Stack<WorkflowTask>, new()
+    {
+        public override void WriteJson(JsonWriter writer, TStack value, JsonSerializer serializer)
+        {
+            serializer.TypeNameHandling = TypeNameHandling.Objects;
+
+            writer.WriteStartArray();
+            foreach (var task in value)
+            {
+                var type = task.GetType();
+                serializer.Serialize(writer, task, type);
+            }
+            writer.WriteEndArray();
+        }
+
+        public override TStack ReadJson(JsonReader reader, Type objectType, TStack existingValue, bool hasExistingValue, JsonSerializer serializer)
+        {
+            serializer.TypeNameHandling = TypeNameHandling.Objects;
+
+            var array = serializer.Deserialize<List<WorkflowTask>>(reader);
+            if (array == null)
+                return default;
+
+            var stack = objectType == typeof(Stack<WorkflowTask>)
+                ? (TStack)new Stack<WorkflowTask>(array.Count)
+                : default;
+
+            for (int i = array.Count - 1; i >= 0; i--)
+            {
+                stack.Push(array[i]);
+            }
+
+            return stack;
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace TELTATRO.Messaging.Core.ServiceBus
+{
+    public interface IIncomingMessage<out TMessageBody>
+    {
+        TMessageBody MessageBody { get; }
+        string SerializedMessageBody { get; }
+
+        /// <summary>
+        /// The provider-assigned position of the message within its queue.
+        /// </summary>
+        ulong SequenceNumber { get; }
+
+        public bool Redelivered => false;
+    }
+}

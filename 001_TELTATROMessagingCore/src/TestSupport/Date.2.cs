@@ -1,0 +1,10 @@
+namespace TELTATRO.Messaging.Core.TestSupport
+{
+    /// <summary>
+    /// Gives the real UTC clock behind IDate so tests can substitute a fixed time.
+    /// </summary>
+    public class Date : IDate
+    {
+        public DateTime UtcNow => DateTime.UtcNow;
+    }
+}

@@ -1,0 +1,29 @@
+using TELTATRO.Messaging.Core.ServiceBus.Configuration;
+using System.Collections.Generic;
+
+namespace TELTATRO.Messaging.Core.Workflow.Tasks
+{
+    public class WorkflowDataListTask : WorkflowTask
+    {
+        public IDictionary<string, object> Data { get; set; }
+
+        public string DataStoreName { get; }
+        public string DataListName { get; }
+        public bool DisableWorkflowTriggers { get; }
+
+
+        public WorkflowDataListTask(KnownService handledByKnownService,
+            string commandName,
+            string dataStoreName, 
+            string dataListName,
+            bool disableWorkflowTriggers,
+            IDictionary<string, object> data)
+            : base(handledByKnownService, commandName)
+        {
+            this.Data = data;
+            this.DataStoreName = dataStoreName;
+            this.DataListName = dataListName;
+            this.DisableWorkflowTriggers = disableWorkflowTriggers;
+        }
+    }
+}

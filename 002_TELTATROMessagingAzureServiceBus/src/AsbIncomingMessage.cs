@@ -1,0 +1,51 @@
+using Azure.Messaging.ServiceBus;
+using TELTATRO.Messaging.Core.ServiceBus;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Serialization;
+using Polly;
+using System.Text;
+
+
+namespace TELTATRO.Messaging.AzureServiceBus;
+
+public class AsbIncomingMessage<TMessageBody>: IIncomingMessage<TMessageBody> where TMessageBody : class
+	{
+        internal readonly ServiceBusReceivedMessage Message;
+		internal readonly TMessageBody DeserializedBody;
+        internal readonly List<string> Errors;	
+		
+		internal AsbIncomingMessage(ServiceBusReceivedMessage message)
+		{
+			Message = message;
+			SerializedMessageBody = message?.Body == null ? null : Encoding.UTF8.GetString(message.Body);
+			if (SerializedMessageBody == null)
+			{
+				return;
+			}
+			
+			Errors = [];
+			DeserializedBody = JsonConvert.DeserializeObject<TMessageBody>(SerializedMessageBody, new JsonSerializerSettings()
+			{
+				TypeNameHandling = TypeNameHandling.Auto,
+                Error = HandleDeserializationError
+			});
+			if (Errors.Any())
+			{
+				throw new Exception($"Could not deserialize message of type '{typeof(TMessageBody).Name}': seq {message.SequenceNumber}.  Errors are: {string.Join('|', Errors)}");
+			}
+		}
+
+        private void HandleDeserializationError(object sender, ErrorEventArgs args)
+		{ 
+			Errors.Add(args.ErrorContext.Error.Message);
+			args.ErrorContext.Handled = true;
+		}
+
+		public TMessageBody MessageBody => DeserializedBody;
+		public string SerializedMessageBody { get; }
+		public ulong SequenceNumber => Convert.ToUInt64(Message.SequenceNumber);
+		public bool Redelivered => Message?.DeliveryCount > 1;
+	}

@@ -1,0 +1,3 @@
+using Syncfusion.Blazor.Popups;
+using Syncfusion.Blazor.Grids;
+using Syncfusion.Blazor;
