@@ -17,6 +17,7 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
             new AddUpsertDataListItemTask(),
             new AddCustomCommandTask(),
             new AddDocumentBuilderTask(),
+            new AddDocumentApproverTask(),
             new AddEmailTask(),
             new AddBuildDocumentAndSendEmailTask(),
             new AddETLTask(),

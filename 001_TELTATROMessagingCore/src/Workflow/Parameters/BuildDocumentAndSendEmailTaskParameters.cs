@@ -1,4 +1,4 @@
-using TELTATRO.Communication.Contracts.Parts;
+using TELTATRO.Messaging.Core.Workflow.BuilderExtensions.Model.Parts;
 using TELTATRO.Data.Core.Dictionaries;
 using DocumentBuilder.Contracts;
 using System;
