@@ -2,6 +2,9 @@ namespace TELTATRO.Messaging.Core.ServiceBus
 {
     using System.Collections.Generic;
 
+    /// <summary>
+    /// A named command with loosely typed parameters, sent over the bus.
+    /// </summary>
     public class CommandMessage
     {
         public string CommandName { get; set; }

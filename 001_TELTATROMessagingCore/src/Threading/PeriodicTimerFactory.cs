@@ -4,6 +4,9 @@ namespace TELTATRO.Messaging.Core.Threading
     using System.Threading;
     using System.Threading.Tasks;
 
+    /// <summary>
+    /// Creates timers through an interface so tests can swap in a fake timer.
+    /// </summary>
     public class PeriodicTimerFactory : IPeriodicTimerFactory
     {
         public IPeriodicTimer CreateTimer(TimeSpan period)
@@ -12,6 +15,9 @@ namespace TELTATRO.Messaging.Core.Threading
         }
     }
 
+    /// <summary>
+    /// Thin wrapper that passes calls through to System.Threading.PeriodicTimer.
+    /// </summary>
     internal class PeriodicTimerWrapper : IPeriodicTimer
     {
         public PeriodicTimer Timer { get; }
@@ -26,6 +32,9 @@ namespace TELTATRO.Messaging.Core.Threading
             Timer?.Dispose();
         }
 
+        /// <summary>
+        /// Returns false once the timer has been disposed.
+        /// </summary>
         public async ValueTask<bool> WaitForNextTickAsync(CancellationToken cancellationToken = default)
         {
             return await Timer.WaitForNextTickAsync(cancellationToken);

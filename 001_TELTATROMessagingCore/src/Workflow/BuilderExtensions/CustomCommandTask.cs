@@ -3,6 +3,9 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
     using TELTATRO.Messaging.Core.Workflow.Parameters;
     using TELTATRO.Messaging.Core.Workflow.Tasks;
 
+    /// <summary>
+    /// The compensation is always created, even when no compensating command name is given.
+    /// </summary>
     public static class CustomCommandTask
     {
         /// <summary>

@@ -6,6 +6,10 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
 
     public static class DataListWriteServiceTasks
     {
+        /// <summary>
+        /// This constant is also the default command name of AddUpsertDataListItemTask, which AddTasks
+        /// matches against.
+        /// </summary>
         public const string DefaultCommandName = "Upsert";
 
         public static SagaBuilder AddUpsertDataListItemTask(this SagaBuilder sagaBuilder, CRUDTaskParameters parameters)

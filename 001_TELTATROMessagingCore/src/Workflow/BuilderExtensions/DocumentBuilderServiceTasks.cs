@@ -7,6 +7,10 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
     using ServiceBus.Configuration;
     using Tasks;
 
+	/// <summary>
+	/// Extension methods that add document-builder build and publish steps to a saga, each paired
+	/// with the command that undoes it.
+	/// </summary>
 	public static class DocumentBuilderServiceTasks
 	{
         public const string BuildCommandName = "BuildDocument";

@@ -6,6 +6,10 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
     using Tasks;
     using Parameters;
 
+    /// <summary>
+    /// Adds blocking ETL runner steps whose request and compensation share queues and differ only
+    /// by job name.
+    /// </summary>
     public static class ETLServiceTasks
     {
         public const string DefaultCommandName = "RunBlockingTask";

@@ -4,6 +4,10 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
     using Parameters;
     using Tasks;
 
+    /// <summary>
+    /// Adds a process manager blocking step whose forward and compensating tasks differ only in
+    /// TaskName.
+    /// </summary>
     public static class ProcessManagerServiceTasks
     {
         public static SagaBuilder AddProcessManagerBlockingTask(this SagaBuilder sagaBuilder, ProcessManagerTaskParameters taskParameters)

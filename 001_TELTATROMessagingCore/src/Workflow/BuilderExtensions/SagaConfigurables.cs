@@ -5,6 +5,9 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
     /// </summary>
     public static class SagaConfigurables
     {
+        /// <summary>
+        /// Makes the saga notify the execution coordinator each time its state changes.
+        /// </summary>
         public static SagaBuilder PublishRoutingSlipEvents(this SagaBuilder sagaBuilder)
         {
             sagaBuilder.Saga.NotifySagaExecutionCoordinatorWhenStateChanges = true;

@@ -5,10 +5,17 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
     using Tasks;
     using Parameters;
 
+    /// <summary>
+    /// Adds a user progress notification step to a saga.
+    /// </summary>
     public static class UserNotificationServiceTasks
     {
         public const string DefaultCommandName = "CreateNotificationForNewWorkflowInstance";
 
+        /// <summary>
+        /// No compensation is added, so a notification already sent stays in place if the saga
+        /// rolls back.
+        /// </summary>
         public static SagaBuilder AddUserNotifyProgressTask(this SagaBuilder sagaBuilder, UserNotificationTaskParameters taskParameters, string commandName = DefaultCommandName)
         {
             var progressUserMessageTask = new WorkflowTask(KnownService.UserNotification, commandName);

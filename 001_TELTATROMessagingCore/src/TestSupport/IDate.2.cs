@@ -1,7 +1,0 @@
-namespace TELTATRO.Messaging.Core.TestSupport
-{
-    public interface IDate
-    {
-        DateTime UtcNow { get; }
-    }
-}

@@ -1,9 +1,0 @@
-using System;
-
-namespace TELTATRO.Messaging.Core.Threading
-{
-    public interface IPeriodicTimerFactory
-    {
-        IPeriodicTimer CreateTimer(TimeSpan period);
-    }
-}

@@ -1,7 +1,0 @@
-namespace TELTATRO.Messaging.Core.Workflow.Parameters
-{
-    public enum EmailTaskAttachmentRepresentationType
-    {
-        Base64
-    }
-}

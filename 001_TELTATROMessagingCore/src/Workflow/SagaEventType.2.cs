@@ -1,9 +1,0 @@
-namespace TELTATRO.Messaging.Core.Workflow
-{
-    public enum SagaEventType
-    {
-        TaskCompletedSuccessfully,
-        TaskCompletedWithFailure,
-        Information
-    }
-}

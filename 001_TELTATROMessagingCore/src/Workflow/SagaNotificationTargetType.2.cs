@@ -1,9 +1,0 @@
-namespace TELTATRO.Messaging.Core.Workflow
-{
-    public enum SagaNotificationTargetType
-    {
-        DoNotNotify,
-        User,
-        Tenant,
-    }
-}

@@ -1,7 +1,0 @@
-namespace TELTATRO.Messaging.Core.Workflow.Trigger.Template
-{
-    public interface IWorkflowTriggerTemplate
-    {
-        string WorkflowID { get; }
-    }
-}
