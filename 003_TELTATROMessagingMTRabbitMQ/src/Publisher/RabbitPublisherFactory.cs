@@ -101,11 +101,12 @@ public class RabbitPublisherFactory<TMessageBody> : IServiceBusPublisherFactory<
     }
 
     /// <summary>
-    /// Nothing is checked here; the queue publisher rejects a null or empty channel name.
+    /// The channel name is lower-cased, as the subscriber factory does, so both reach the same
+    /// queue; nothing else is checked here, and the queue publisher rejects a null or empty name.
     /// </summary>
     public IMessagePublisher<TMessageBody> CreateMessagePublisher(string forChannelName)
     {
-        return new RabbitQueueMessagePublisher<TMessageBody>(_rabbitServiceBusConfiguration, forChannelName,
+        return new RabbitQueueMessagePublisher<TMessageBody>(_rabbitServiceBusConfiguration, forChannelName?.ToLower(),
             _errorLogger, _retryBudget, _connectionProvider, _lifetimeToken);
     }
 }

@@ -1,0 +1,134 @@
+using System.Collections.Concurrent;
+using RabbitMQ.Client.Exceptions;
+using TELTATRO.Messaging.Core.Notifications;
+using TELTATRO.Messaging.Core.ServiceBus;
+using TELTATRO.Messaging.Core.ServiceBus.Configuration;
+using TELTATRO.Messaging.Core.Workflow;
+using TELTATRO.Messaging.Core.Workflow.BuilderExtensions;
+using TELTATRO.Messaging.Core.Workflow.Parameters;
+using TELTATRO.Messaging.Core.Workflow.Tasks;
+using TELTATRO.Messaging.MTRabbitMQ.Configuration;
+using TELTATRO.Messaging.MTRabbitMQ.Publisher;
+using TELTATRO.Messaging.MTRabbitMQ.Subscriber;
+using TELTATRO.Messaging.Tests.Core;
+
+namespace TELTATRO.Messaging.Tests.RabbitMQ;
+
+/// <summary>
+/// Runs against the RabbitMQ server that .ci/run starts; the host comes from RABBITMQ_HOST (default localhost).
+/// </summary>
+public class RabbitTransportTests
+{
+    private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
+    private static readonly string Run = Guid.NewGuid().ToString("N")[..8];
+
+    private static RabbitServiceBusConfiguration Configuration(string host = null) => new()
+    {
+        RabbitHost = host ?? Environment.GetEnvironmentVariable("RABBITMQ_HOST") ?? "localhost",
+        RabbitUsername = "guest", RabbitPassword = "guest", CallingApplicationName = "teltatro-tests",
+        NackDelayMilliseconds = 50, MaxDeliveryAttempts = 3,
+    };
+
+    private static Saga NewSaga() => SagaBuildingTests.NewBuilder()
+        .AddETLTask(ETLTaskParameters.Create("Load", "Unload", "Store"), null, null).Saga;
+
+    /// <summary>Starts the subscriber and hands back what it receives, keyed by instance.</summary>
+    private static async Task<ConcurrentDictionary<Guid, Saga>> Receive(IMessageSubscriber<Saga> subscriber, Func<Saga, Task> handler = null)
+    {
+        var received = new ConcurrentDictionary<Guid, Saga>();
+        subscriber.RegisterHandler(async message =>
+        {
+            received[message.MessageBody.InstanceID] = message.MessageBody;
+            if (handler != null) await handler(message.MessageBody);
+        });
+        await subscriber.StartProcessing(CancellationToken.None);
+        return received;
+    }
+
+    private static async Task<T> Eventually<T>(Func<T> probe) where T : class
+    {
+        var deadline = DateTime.UtcNow + Patience;
+        while (DateTime.UtcNow < deadline)
+        {
+            if (probe() is { } value) return value;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException("Nothing arrived in time.");
+    }
+
+    [Fact]
+    public async Task QueuesCarryTypedSagasByKnownServiceConfigurationAndChannelName()
+    {
+        var publishers = new RabbitPublisherFactory<Saga>(Configuration(), null);
+        var subscribers = new RabbitSubscriberFactory<Saga>(Configuration(), null);
+        var inbox = subscribers.CreateMessageSubscriber("documentbuilder-rs-inbox");
+        var outbox = subscribers.CreateMessageSubscriber(KnownService.DocumentBuilder, true, null);
+        var orders = subscribers.CreateMessageSubscriber(new QueueMessagingConfiguration($"Orders{Run}", false));
+        var received = new[] { await Receive(inbox), await Receive(outbox), await Receive(orders) };
+        var sagas = Enumerable.Range(0, 4).Select(_ => NewSaga()).ToArray();
+
+        Assert.True((await publishers.CreateMessagePublisher(KnownService.DocumentBuilder, true).EnqueueMessage(sagas[0])).WasSuccessful);
+        await publishers.CreateMessagePublisher("DocumentBuilder-RS-Outbox").EnqueueMessage(sagas[1]);
+        await publishers.CreateMessagePublisher($"Orders{Run}-Outbox").EnqueueMessage(new List<Saga> { sagas[2], sagas[3] });
+
+        var fromInbox = await Eventually(() => received[0].GetValueOrDefault(sagas[0].InstanceID));
+        Assert.Equal("Billing", fromInbox.SagaName);
+        Assert.IsType<WorkflowBlockingTask>(fromInbox.Tasks.Single().WorkflowTask);
+        await Eventually(() => received[1].GetValueOrDefault(sagas[1].InstanceID));
+        await Eventually(() => received[2].GetValueOrDefault(sagas[3].InstanceID));
+        Assert.True(received[2].ContainsKey(sagas[2].InstanceID));
+        foreach (var subscriber in new[] { inbox, outbox, orders }) await subscriber.Close();
+    }
+
+    [Fact]
+    public async Task ContextNotificationsReachTopicSubscriptionsWithRoutingKeyAndHeaders()
+    {
+        var subscription = new RabbitSubscriberFactory<ContextNotification>(Configuration(), null)
+            .CreateMessageSubscriber(new NotificationTopicMessagingConfiguration($"Contract{Run}", $"tests-{Run}"));
+        var received = new TaskCompletionSource<ContextNotification>();
+        subscription.RegisterHandler(message => Task.FromResult(received.TrySetResult(message.MessageBody)));
+        await subscription.StartProcessing(CancellationToken.None);
+        var notification = ContextNotification.For($"Contract{Run}", "Renewed", "ACME", new Dictionary<string, dynamic> { ["PolicyNo"] = 5 }, DateTime.UtcNow);
+
+        await new ContextNotificationPublication(new RabbitPublisherFactory<ContextNotification>(Configuration(), null)).Publish(notification);
+
+        var arrived = await received.Task.WaitAsync(Patience);
+        Assert.Equal((notification.NotificationID, 5L), (arrived.NotificationID, (long)arrived.Payload["PolicyNo"]));
+        await subscription.Close();
+    }
+
+    [Fact]
+    public async Task FailingHandlerIsRetriedThenTheMessageIsDeadLettered()
+    {
+        var queue = $"failing-{Run}";
+        var subscribers = new RabbitSubscriberFactory<Saga>(Configuration(), null);
+        var subscriber = subscribers.CreateMessageSubscriber(queue);
+        var attempts = 0;
+        await Receive(subscriber, _ => { Interlocked.Increment(ref attempts); throw new InvalidOperationException("handler failed"); });
+        var deadLetters = await Receive(subscribers.CreateMessageSubscriber(queue + ".dlq"));
+        var saga = NewSaga();
+
+        await new RabbitPublisherFactory<Saga>(Configuration(), null).CreateMessagePublisher(queue).EnqueueMessage(saga);
+
+        await Eventually(() => deadLetters.GetValueOrDefault(saga.InstanceID));
+        Assert.Equal(3, attempts);
+        var health = ((IProvideSubscriberHealth)subscriber).Health;
+        Assert.True(health.IsConsuming);
+        Assert.NotNull(health.LastMessageReceivedUtc);
+        Assert.Null(health.HandlerRunningSinceUtc);
+        Assert.True(health.IsHealthy(TimeSpan.Zero));
+        await subscriber.Close();
+        Assert.False(((IProvideSubscriberHealth)subscriber).Health.IsConsuming);
+    }
+
+    [Fact]
+    public async Task PublishingToAnUnreachableBrokerRetriesWithinItsBudgetThenFails()
+    {
+        var logger = new RecordingErrorLogger();
+        var unreachable = Configuration(Environment.GetEnvironmentVariable("RABBITMQ_UNREACHABLE_HOST") ?? "127.0.0.2");
+        var publisher = new RabbitPublisherFactory<Saga>(unreachable, logger, TimeSpan.FromSeconds(1)).CreateMessagePublisher("nowhere");
+
+        await Assert.ThrowsAsync<BrokerUnreachableException>(() => publisher.EnqueueMessage(NewSaga()));
+        Assert.Contains(logger.Entries, entry => entry.StartsWith("RabbitMQ publish failed (attempt 1/1)"));
+    }
+}
