@@ -38,7 +38,7 @@ public class AsbIncomingMessage<TMessageBody>: IIncomingMessage<TMessageBody> wh
 			}
 		}
 
-        private void HandleDeserializationError(object sender, ErrorEventArgs args)
+        private void HandleDeserializationError(object sender, Newtonsoft.Json.Serialization.ErrorEventArgs args)
 		{ 
 			Errors.Add(args.ErrorContext.Error.Message);
 			args.ErrorContext.Handled = true;

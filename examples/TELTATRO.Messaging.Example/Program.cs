@@ -1,4 +1,8 @@
 using Newtonsoft.Json;
+using TELTATRO.Common.SimpleLogging.Console;
+using TELTATRO.Messaging.AzureServiceBus.Configuration;
+using TELTATRO.Messaging.AzureServiceBus.Publisher;
+using TELTATRO.Messaging.AzureServiceBus.Subscriber;
 using TELTATRO.Messaging.Core.ServiceBus;
 using TELTATRO.Messaging.Core.Workflow;
 using TELTATRO.Messaging.Core.Workflow.BuilderExtensions;
@@ -9,7 +13,7 @@ using TELTATRO.Messaging.MTRabbitMQ.Subscriber;
 
 // Reads a saga configuration file and builds the saga it describes. Alone it prints the saga as the bus carries
 // it; with a transport it publishes the saga on a queue and prints what a subscriber of that queue receives.
-const string Usage = "usage: TELTATRO.Messaging.Example <saga-configuration.json> [rabbitmq <host>]";
+const string Usage = "usage: TELTATRO.Messaging.Example <saga-configuration.json> [rabbitmq <host> | asb <connection string>]";
 if (args.Length < 1)
 {
     Console.Error.WriteLine(Usage);
@@ -30,6 +34,7 @@ if (args.Length == 1)
     {
         RabbitHost = host, RabbitUsername = "guest", RabbitPassword = "guest", CallingApplicationName = "teltatro-example",
     }),
+    [_, "asb", var connectionString] => Asb(new ServiceBusConfiguration { ConnectionString = connectionString, UsePeekAndLock = true }),
     _ => (null, null),
 };
 if (publishers == null)
@@ -52,6 +57,10 @@ return 0;
 
 static (IServiceBusPublisherFactory<Saga>, IServiceBusSubscriberFactory<Saga>) Rabbit(RabbitServiceBusConfiguration rabbit) =>
     (new RabbitPublisherFactory<Saga>(rabbit, null), new RabbitSubscriberFactory<Saga>(rabbit, null));
+
+// The Azure Service Bus client here is the stand-in in stubs/, whose broker lives in this process.
+static (IServiceBusPublisherFactory<Saga>, IServiceBusSubscriberFactory<Saga>) Asb(ServiceBusConfiguration asb) =>
+    (new AsbPublisherFactory<Saga>(asb, null), new AsbSubscriberFactory<Saga>(asb, new ConsoleErrorLogger()));
 
 static string ToJson(Saga saga) => JsonConvert.SerializeObject(saga, Formatting.Indented,
     new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
