@@ -1,5 +1,6 @@
 using TELTATRO.Messaging.Core.Workflow.Configuration;
 using TELTATRO.Messaging.SagaExecutionCoordinator.Hangfire.HangfireWaitingAckState;
+using Hangfire;
 using Hangfire.States;
 using Humanizer;
 using Microsoft.AspNetCore.Components;

@@ -2,7 +2,6 @@ using TELTATRO.Blicks.Contracts;
 using TELTATRO.Common.Logging;
 using TELTATRO.Common.SimpleLogging.Console;
 using TELTATRO.Messaging.AzureServiceBus;
-using TELTATRO.Messaging.Core.Extensions;
 using TELTATRO.Messaging.UI.Components.Configuration;
 using TELTATRO.Messaging.UI.Components.Extensions;
 using Microsoft.Extensions.DependencyInjection;

@@ -130,7 +130,7 @@ public class NotificationListPanel : ComponentBase, IAsyncDisposable
                 builder.AddMarkupContent(20, "<span class=\"pr-2\"><i class=\"fas fa-circle-notch fa-spin\"></i></span>");
             else if (notification.TaskStatus == WorkflowTaskStatus.Success)
                 builder.AddMarkupContent(21, "<span class=\"pr-2 text-success\"><i class=\"fas fa-check-circle\"></i></span>");
-            else if (notification.TaskStatus == WorkflowTaskStatus.Failed)
+            else if (notification.TaskStatus == WorkflowTaskStatus.Failure)
                 builder.AddMarkupContent(22, "<span class=\"pr-2 text-warning\"><i class=\"fas fa-exclamation-triangle\"></i></span>");
 
             builder.OpenElement(23, "span");

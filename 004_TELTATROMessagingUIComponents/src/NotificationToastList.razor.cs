@@ -58,7 +58,7 @@ public class NotificationToastList : ComponentBase, IAsyncDisposable
                 builder.AddMarkupContent(11, "<span class=\"pr-2\"><i class=\"fas fa-circle-notch fa-spin\"></i></span>");
             else if (notification.TaskStatus == WorkflowTaskStatus.Success)
                 builder.AddMarkupContent(12, "<span class=\"pr-2 text-success\"><i class=\"fas fa-check-circle\"></i></span>");
-            else if (notification.TaskStatus == WorkflowTaskStatus.Failed)
+            else if (notification.TaskStatus == WorkflowTaskStatus.Failure)
                 builder.AddMarkupContent(13, "<span class=\"pr-2 text-warning\"><i class=\"fas fa-exclamation-triangle\"></i></span>");
 
             builder.OpenElement(14, "strong");
@@ -148,7 +148,7 @@ public class NotificationToastList : ComponentBase, IAsyncDisposable
         await InvokeAsync(StateHasChanged);
 
         // 2. Start a new timer if the status is final
-        if (notification.TaskStatus is WorkflowTaskStatus.Success or WorkflowTaskStatus.Failed)
+        if (notification.TaskStatus is WorkflowTaskStatus.Success or WorkflowTaskStatus.Failure)
         {
             var timerCts = new CancellationTokenSource();
             _notificationTimers[notification.Uid] = timerCts;

@@ -32,10 +32,8 @@ public class SagaForGrid
     /// <summary>Gets the name of the saga workflow.</summary>
     public string SagaName => _inputSaga.SagaName;
 
-    /// <summary>
-    /// This property returns the saga's SagaName.
-    /// </summary>
-    public string TenantCode => _inputSaga.SagaName;
+    /// <summary>Gets the code of the tenant the saga runs for.</summary>
+    public string TenantCode => _inputSaga.TenantCode;
 
     /// <summary>Gets the date and time the saga instance was created.</summary>
     public DateTime DateCreated => _inputSaga.DateCreated;

@@ -150,7 +150,7 @@ namespace TELTATRO.Messaging.UI.Components.Notifications
 
             // A tenant target matches the trimmed tenant code; a user target must match
             // CurrentUserID exactly. A null target never matches.
-            if(target != null && ((target.TargetType == Core.Workflow.SagaNotificationTargetType.TenantCode && target.Target == CurrentTenantCode?.Trim()) ||
+            if(target != null && ((target.TargetType == Core.Workflow.SagaNotificationTargetType.Tenant && target.Target == CurrentTenantCode?.Trim()) ||
                 target.TargetType == Core.Workflow.SagaNotificationTargetType.User && target.Target == CurrentUserID))
             {
                 await notificationListPanel.PrependNotification(notification);

@@ -42,9 +42,9 @@ internal class ServiceBusMessagingForSagaUserNotifications : IHostedService
     /// </summary>
     public async Task StartAsync(CancellationToken cancellationToken)
     {
-        // The subscriber targets the Notifications service and carries the session routing
-        // identifier given at construction.
-        _messageSubscriber = _serviceBusSubscriberFactory.CreateMessageSubscriber(KnownService.Notifications, false,
+        // The subscriber takes a topic subscription of its own on the notification channel, named
+        // by the session routing identifier given at construction.
+        _messageSubscriber = _serviceBusSubscriberFactory.CreateMessageSubscriber(KnownService.NotificationChannel, false,
                                                                                   _sessionRoutingIdentifier);
 
         _messageSubscriber.RegisterHandler(ProcessIncomingMessage);
@@ -91,7 +91,7 @@ internal class ServiceBusMessagingForSagaUserNotifications : IHostedService
                 case WorkflowTaskStatus.Success:
                     await SendTaskExecutionUserNotification(task.Status, saga.NotificationTarget, saga.InstanceID, task.TaskNumber, task.NotificationMessageOnSuccess, saga.NotificationSagaName);
                     break;
-                case WorkflowTaskStatus.Failed:
+                case WorkflowTaskStatus.Failure:
                     await SendTaskExecutionUserNotification(task.Status, saga.NotificationTarget, saga.InstanceID, task.TaskNumber, task.NotificationMessageOnFailure, saga.NotificationSagaName);
                     break;
                 // Any other status throws on purpose, so it is dropped by the catch below and no

@@ -49,8 +49,9 @@ namespace TELTATRO.Messaging.UI.Components.Validators
             {
                 _messageStore.Clear(identifier);
 
-                if (context.IsForAllTenant())
+                if (!context.IsForAllTenant())
                 {
+                    // "*" stands for every tenant; any other code must be in the catalog.
                     // Trim lets stray spaces still match a catalog key. A null code reaches
                     // ContainsKey as null, which a Dictionary rejects with an exception.
                     var isValid = tenantCatalog.AllTenants.ContainsKey(context.TenantCode?.Trim());
@@ -103,9 +104,8 @@ namespace TELTATRO.Messaging.UI.Components.Validators
                     return;
                 }
 
-                // Any case with more than one expression that got past the check above ends here,
-                // even when the count equals the tenant count.
-                if (context.IsForAllTenant() && cronExpressions.Length > 1)
+                // A single tenant takes one expression.
+                if (!context.IsForAllTenant() && cronExpressions.Length > 1)
                 {
                     var validationMessage = $"Provide only one expression!";
 

@@ -1,3 +1,0 @@
-using Syncfusion.Blazor.Popups;
-using Syncfusion.Blazor.Grids;
-using Syncfusion.Blazor;
