@@ -1,5 +1,8 @@
 using Hangfire;
 using Hangfire.InMemory;
+using TELTATRO.Common.Logging;
+using TELTATRO.Common.SimpleLogging.Console;
+using TELTATRO.Messaging.AzureServiceBus.Configuration;
 using TELTATRO.Blicks.Contracts;
 using TELTATRO.Common.Tenancy;
 using TELTATRO.Messaging.Core.Workflow.Repositories;
@@ -8,6 +11,7 @@ using TELTATRO.Messaging.SagaExecutionCoordinator.Hangfire.Configuration;
 using TELTATRO.Messaging.Shell.Components;
 using TELTATRO.Messaging.Shell.Hosting;
 using TELTATRO.Messaging.UI.Components;
+using TELTATRO.Messaging.UI.Components.Notifications;
 
 // The host's part for the MessagingBlick plug-in: what a production shell hands it is registered first, so it wins
 // over the plug-in's fallbacks; then the blick adds its own services, nav items, widgets and pages.
@@ -26,6 +30,16 @@ builder.Services.AddSingleton<IHangfireRecurringJobConfigurationLoader>(services
 builder.Services.AddSingleton<IHangfireRecurringJobConfigurationWriter>(services => services.GetRequiredService<JsonFileJobCatalog>());
 builder.Services.AddSingleton<IJobRegistrar, HangfireJobRegistrar>();
 
+// Live saga notifications: the subscriber takes a notification-channel subscription of its own for this shell
+// instance, on the Azure Service Bus broker that Shell:ServiceBusConnectionString names (the in-process stand-in).
+IErrorLogger errorLogger = new ConsoleErrorLogger();
+builder.Services.AddSingleton(errorLogger);
+builder.Services.AddMemoryCache();
+UiNotificationsSetup.ConfigureServices(builder.Services,
+    new ServiceBusConfiguration { ConnectionString = builder.Configuration["Shell:ServiceBusConnectionString"], UsePeekAndLock = true },
+    errorLogger,
+    $"shell-{Environment.MachineName}-{Environment.ProcessId}".ToLowerInvariant());
+
 IBlick[] blicks = [new MessagingBlick()];
 foreach (var blick in blicks)
 {
@@ -39,6 +53,8 @@ app.UseAntiforgery();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode()
     .AddAdditionalAssemblies(blicks.Select(blick => blick.GetType().Assembly).Distinct().ToArray());
+
+UiNotificationsSetup.MapNotificationsHub(app);
 
 var catalog = await app.Services.GetRequiredService<IHangfireRecurringJobConfigurationLoader>().Load();
 app.Services.GetRequiredService<IJobRegistrar>().RegisterConfigurableJobs(catalog);

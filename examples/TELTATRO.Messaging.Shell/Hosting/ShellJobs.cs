@@ -2,9 +2,12 @@ using Hangfire;
 using Hangfire.Server;
 using TELTATRO.Common.Logging;
 using TELTATRO.Common.Tenancy;
+using TELTATRO.Messaging.Core.ServiceBus;
+using TELTATRO.Messaging.Core.ServiceBus.Configuration;
 using TELTATRO.Messaging.Core.Workflow;
 using TELTATRO.Messaging.Core.Workflow.BuilderExtensions;
 using TELTATRO.Messaging.Core.Workflow.Configuration;
+using TELTATRO.Messaging.Core.Workflow.Tasks;
 using TELTATRO.Messaging.SagaExecutionCoordinator.Hangfire;
 using TELTATRO.Messaging.SagaExecutionCoordinator.Hangfire.Configuration;
 using TELTATRO.Messaging.SagaExecutionCoordinator.Hangfire.HangfireWaitingAckState;
@@ -50,10 +53,15 @@ internal sealed class HangfireJobRegistrar(IRecurringJobManager recurringJobs, I
 }
 
 /// <summary>
-/// The shell's workflow job: builds the workflow's saga from its catalog entry for the tenant it runs for.
+/// The shell's workflow job: builds the workflow's saga from its catalog entry for the tenant it runs for, then
+/// does the workflow engine's part of telling the tenant about it: each task's state, in progress and then done, goes
+/// to the notification channel.
 /// </summary>
-public class ShellWorkflowJob(IHangfireRecurringJobConfigurationLoader loader, IErrorLogger errorLogger) : WaitingAckJobBase
+public class ShellWorkflowJob(IHangfireRecurringJobConfigurationLoader loader, IErrorLogger errorLogger, IServiceBusPublisherFactory<Saga> publishers)
+    : WaitingAckJobBase
 {
+    private static readonly TimeSpan TaskDuration = TimeSpan.FromSeconds(2);
+
     public override async Task Execute(string workflowName, string tenantCode, string tenantJobID, IDictionary<string, object> parameters,
         PerformContext performContext, IJobCancellationToken cancellationToken)
     {
@@ -68,6 +76,18 @@ public class ShellWorkflowJob(IHangfireRecurringJobConfigurationLoader loader, I
         };
         var saga = new SagaBuilder(workflowName, sagaConfiguration).AddTasks(sagaConfiguration.Tasks).Saga;
         saga.HangfireID = performContext?.BackgroundJob.Id;
+        saga.NotificationTarget = new SagaNotificationTarget { TargetType = SagaNotificationTargetType.Tenant, Target = saga.TenantCode };
         errorLogger.AddToSystemLog($"{tenantJobID}: built saga {saga.InstanceID} with {saga.TaskCount} tasks (Hangfire job {saga.HangfireID}).");
+
+        var notifications = publishers.CreateMessagePublisher(new KnownServiceTopicMessagingConfiguration(KnownService.NotificationChannel, null));
+        while (saga.CurrentTask is { } task)
+        {
+            task.Status = WorkflowTaskStatus.InProgress;
+            await notifications.EnqueueMessage(saga);
+            await Task.Delay(TaskDuration);
+            task.Status = WorkflowTaskStatus.Success;
+            await notifications.EnqueueMessage(saga);
+            task.DateCompleted = DateTime.UtcNow;
+        }
     }
 }

@@ -1,0 +1,64 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using TELTATRO.Messaging.AzureServiceBus.Configuration;
+using TELTATRO.Messaging.Core.ServiceBus;
+using TELTATRO.Messaging.Core.ServiceBus.Configuration;
+using TELTATRO.Messaging.Core.Workflow;
+using TELTATRO.Messaging.Core.Workflow.BuilderExtensions;
+using TELTATRO.Messaging.Core.Workflow.Parameters;
+using TELTATRO.Messaging.Core.Workflow.Tasks;
+using TELTATRO.Messaging.Tests.Core;
+using TELTATRO.Messaging.UI.Components.Notifications;
+
+namespace TELTATRO.Messaging.Tests.UI;
+
+/// <summary>
+/// The notification side as a shell joins it (UiNotificationsSetup), on the stand-in Azure Service Bus broker.
+/// </summary>
+public class SagaNotificationTests
+{
+    [Fact]
+    public async Task EachTaskStateBecomesOneCachedNotificationForItsTask()
+    {
+        var services = new ServiceCollection().AddLogging().AddMemoryCache();
+        services.AddSignalR();
+        var configuration = new ServiceBusConfiguration { ConnectionString = $"Endpoint=sb://ui-{Guid.NewGuid():N}.stand-in/", UsePeekAndLock = true };
+        UiNotificationsSetup.ConfigureServices(services, configuration, new RecordingErrorLogger(), "shell-a");
+        var provider = services.BuildServiceProvider();
+        var subscriber = provider.GetServices<IHostedService>().Single();
+        await subscriber.StartAsync(CancellationToken.None);
+        var cache = provider.GetRequiredService<UiNotificationsCache>();
+        var publisher = provider.GetRequiredService<IServiceBusPublisherFactory<Saga>>()
+            .CreateMessagePublisher(new KnownServiceTopicMessagingConfiguration(KnownService.NotificationChannel, null));
+        var saga = SagaBuildingTests.NewBuilder("ACME")
+            .AddETLTask(ETLTaskParameters.Create("Load", null, "Store", notificationMessageOnStart: "Loading", notificationMessageOnSuccess: "Loaded", notificationMessageOnFailure: "Not loaded"), null, null)
+            .AddETLTask(ETLTaskParameters.Create("Copy", null, "Store", notificationMessageOnFailure: "Not copied"), null, null).Saga;
+        var (first, second) = (saga.Tasks[0].WorkflowTask, saga.Tasks[1].WorkflowTask);
+
+        async Task Publish(WorkflowTask task, WorkflowTaskStatus status, int expectedCount, string expectedMessage)
+        {
+            task.Status = status;
+            await publisher.EnqueueMessage(saga);
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!cache.GetCachedNotifications().Any(n => n.Uid == $"{saga.InstanceID}|{task.TaskNumber}" && n.TaskStatus == status) && DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(20);
+            }
+            Assert.Equal(expectedCount, cache.GetCachedNotifications().Count);
+            Assert.Equal(expectedMessage, cache.GetCachedNotifications().Single(n => n.Uid == $"{saga.InstanceID}|{task.TaskNumber}").Message);
+        }
+
+        await Publish(first, WorkflowTaskStatus.InProgress, 1, "Loading");
+        await Publish(first, WorkflowTaskStatus.Success, 1, "Loaded");
+        first.DateCompleted = DateTime.UtcNow;
+        await Publish(second, WorkflowTaskStatus.Failure, 2, "Not copied");
+        second.Status = WorkflowTaskStatus.Pending;
+        await publisher.EnqueueMessage(saga);
+        await Task.Delay(300);
+
+        var notifications = cache.GetCachedNotifications();
+        Assert.Equal([WorkflowTaskStatus.Success, WorkflowTaskStatus.Failure], notifications.Select(n => n.TaskStatus));
+        Assert.All(notifications, n => Assert.Equal(("Billing", SagaNotificationTargetType.User, "jdoe"), (n.NotificationSagaName, n.NotificationTarget.TargetType, n.NotificationTarget.Target)));
+        await subscriber.StopAsync(CancellationToken.None);
+    }
+}
