@@ -23,8 +23,6 @@ namespace TELTATRO.Messaging.Tests.AzureServiceBus;
 /// </summary>
 public class AsbTransportTests
 {
-    private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
-
     private static ServiceBusConfiguration Configuration(bool abandonForRedelivery = false) => new()
     {
         ConnectionString = $"Endpoint=sb://tests-{Guid.NewGuid():N}.servicebus.stand-in/;SharedAccessKeyName=tests;SharedAccessKey=stand-in",
@@ -46,16 +44,6 @@ public class AsbTransportTests
         return received;
     }
 
-    private static async Task Eventually(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow + Patience;
-        while (!done())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Nothing arrived in time.");
-            await Task.Delay(20);
-        }
-    }
-
     [Fact]
     public async Task QueueSubscriberReceivesSingleListAndScheduledSagasAndCompletesThem()
     {
@@ -69,10 +57,10 @@ public class AsbTransportTests
         await publisher.EnqueueMessage(new List<Saga> { sagas[1], sagas[2] });
         await publisher.EnqueueMessage(sagas[3], DateTime.UtcNow.AddMilliseconds(700));
 
-        await Eventually(() => received.Count == 3);
+        await Wait.Until(() => received.Count == 3);
         Assert.Equal(sagas.Take(3).Select(s => s.InstanceID), received.Select(m => m.MessageBody.InstanceID));
         Assert.IsType<WorkflowBlockingTask>(received.First().MessageBody.Tasks.Single().WorkflowTask);
-        await Eventually(() => received.Count == 4);
+        await Wait.Until(() => received.Count == 4);
         Assert.Equal(sagas[3].InstanceID, received.Last().MessageBody.InstanceID);
         await subscriber.StopProcessing(CancellationToken.None);
         await subscriber.Close();
@@ -92,7 +80,7 @@ public class AsbTransportTests
         await new AsbPublisherFactory<Saga>(configuration, null).CreateMessagePublisher("jobs").EnqueueMessage(saga);
 
         var peeker = new AsbMessagePeeker<Saga>(configuration);
-        await Eventually(() => peeker.PeekFirstMessageInQueue("jobs/$DeadLetterQueue").Result != null);
+        await Wait.Until(() => peeker.PeekFirstMessageInQueue("jobs/$DeadLetterQueue").Result != null);
         Assert.Equal(saga.InstanceID, (await peeker.PeekFirstMessageInQueue("jobs/$DeadLetterQueue")).InstanceID);
         Assert.Equal(deliveries, received.Count);
         Assert.Equal(deliveries > 1, received.Last().Redelivered);
@@ -112,14 +100,14 @@ public class AsbTransportTests
         Assert.True(await admin.SubscriptionExistsAsync("contract-notifications", "shell-a"));
         var first = Renewed();
         await publication.Publish(first);
-        await Eventually(() => received.Count == 1);
+        await Wait.Until(() => received.Count == 1);
         Assert.Equal(first.NotificationID, received.Single().MessageBody.NotificationID);
 
         await admin.DeleteSubscriptionAsync("contract-notifications", "shell-a");
-        await Eventually(() => admin.SubscriptionExistsAsync("contract-notifications", "shell-a").Result);
+        await Wait.Until(() => admin.SubscriptionExistsAsync("contract-notifications", "shell-a").Result);
         var second = Renewed();
         await publication.Publish(second);
-        await Eventually(() => received.Count == 2);
+        await Wait.Until(() => received.Count == 2);
         Assert.Equal(second.NotificationID, received.Last().MessageBody.NotificationID);
         await subscriber.Close();
     }

@@ -45,17 +45,6 @@ public class RabbitTransportTests
         return received;
     }
 
-    private static async Task<T> Eventually<T>(Func<T> probe) where T : class
-    {
-        var deadline = DateTime.UtcNow + Patience;
-        while (DateTime.UtcNow < deadline)
-        {
-            if (probe() is { } value) return value;
-            await Task.Delay(50);
-        }
-        throw new TimeoutException("Nothing arrived in time.");
-    }
-
     [Fact]
     public async Task QueuesCarryTypedSagasByKnownServiceConfigurationAndChannelName()
     {
@@ -71,11 +60,11 @@ public class RabbitTransportTests
         await publishers.CreateMessagePublisher("DocumentBuilder-RS-Outbox").EnqueueMessage(sagas[1]);
         await publishers.CreateMessagePublisher($"Orders{Run}-Outbox").EnqueueMessage(new List<Saga> { sagas[2], sagas[3] });
 
-        var fromInbox = await Eventually(() => received[0].GetValueOrDefault(sagas[0].InstanceID));
+        await Wait.Until(() => received[0].ContainsKey(sagas[0].InstanceID));
+        var fromInbox = received[0][sagas[0].InstanceID];
         Assert.Equal("Billing", fromInbox.SagaName);
         Assert.IsType<WorkflowBlockingTask>(fromInbox.Tasks.Single().WorkflowTask);
-        await Eventually(() => received[1].GetValueOrDefault(sagas[1].InstanceID));
-        await Eventually(() => received[2].GetValueOrDefault(sagas[3].InstanceID));
+        await Wait.Until(() => received[1].ContainsKey(sagas[1].InstanceID) && received[2].ContainsKey(sagas[3].InstanceID));
         Assert.True(received[2].ContainsKey(sagas[2].InstanceID));
         foreach (var subscriber in new[] { inbox, outbox, orders }) await subscriber.Close();
     }
@@ -110,7 +99,7 @@ public class RabbitTransportTests
 
         await new RabbitPublisherFactory<Saga>(Configuration(), null).CreateMessagePublisher(queue).EnqueueMessage(saga);
 
-        await Eventually(() => deadLetters.GetValueOrDefault(saga.InstanceID));
+        await Wait.Until(() => deadLetters.ContainsKey(saga.InstanceID));
         Assert.Equal(3, attempts);
         var health = ((IProvideSubscriberHealth)subscriber).Health;
         Assert.True(health.IsConsuming);

@@ -39,11 +39,7 @@ public class SagaNotificationTests
         {
             task.Status = status;
             await publisher.EnqueueMessage(saga);
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!cache.GetCachedNotifications().Any(n => n.Uid == $"{saga.InstanceID}|{task.TaskNumber}" && n.TaskStatus == status) && DateTime.UtcNow < deadline)
-            {
-                await Task.Delay(20);
-            }
+            await Wait.Until(() => cache.GetCachedNotifications().Any(n => n.Uid == $"{saga.InstanceID}|{task.TaskNumber}" && n.TaskStatus == status));
             Assert.Equal(expectedCount, cache.GetCachedNotifications().Count);
             Assert.Equal(expectedMessage, cache.GetCachedNotifications().Single(n => n.Uid == $"{saga.InstanceID}|{task.TaskNumber}").Message);
         }
