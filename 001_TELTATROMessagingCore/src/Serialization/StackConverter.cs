@@ -2,14 +2,8 @@ namespace TELTATRO.Messaging.Core.Serialization
 {
     using System;
     using System.Collections.Generic;
-    using System.Linq;
     using Newtonsoft.Json;
-    using Newtonsoft.Json.Linq;
 
-    /// <summary>
-    /// Writes a stack as a JSON array in pop order with $type tags and rebuilds it in that same
-    /// order.
-    /// </summary>
     public class StackConverter<TStack, WorkflowTask> : JsonConverter<TStack> where TStack : Stack<WorkflowTask>, new()
     {
         public override void WriteJson(JsonWriter writer, TStack value, JsonSerializer serializer)
@@ -29,15 +23,7 @@ namespace TELTATRO.Messaging.Core.Serialization
         {
             serializer.TypeNameHandling = TypeNameHandling.Objects;
 
-            if (reader.TokenType == JsonToken.Null)
-                return default;
-
-            // Every $type in the payload is checked before any object is built, so a disallowed
-            // type fails the read with JsonSerializationException.
-            var json = JArray.Load(reader);
-            EnsureExpectedTypes(json);
-
-            var array = json.ToObject<List<WorkflowTask>>(serializer);
+            var array = serializer.Deserialize<List<WorkflowTask>>(reader);
             if (array == null)
                 return default;
 
@@ -51,31 +37,6 @@ namespace TELTATRO.Messaging.Core.Serialization
             }
 
             return stack;
-        }
-
-        private static void EnsureExpectedTypes(JArray array)
-        {
-            foreach (var typeProperty in array.DescendantsAndSelf().OfType<JObject>()
-                         .Select(o => o.Property("$type")).Where(p => p != null))
-            {
-                var typeName = typeProperty.Value.ToString();
-                var type = Type.GetType(typeName, throwOnError: false);
-                if (type is null || !IsExpectedType(type))
-                    throw new JsonSerializationException($"Type '{typeName}' is not expected in a task stack.");
-            }
-        }
-
-        /// <summary>
-        /// Allows arrays of allowed types, task types, types from this assembly, and core library
-        /// types whose generic arguments are all allowed.
-        /// </summary>
-        private static bool IsExpectedType(Type type)
-        {
-            if (type.IsArray)
-                return IsExpectedType(type.GetElementType());
-            if (typeof(WorkflowTask).IsAssignableFrom(type) || type.Assembly == typeof(WorkflowTask).Assembly)
-                return true;
-            return type.Assembly == typeof(object).Assembly && type.GetGenericArguments().All(IsExpectedType);
         }
     }
 }

@@ -129,16 +129,18 @@ public class SagaBuildingTests
     }
 
     [Fact]
-    public void TaskStackRoundTripsInOrderWithTaskTypes()
+    public void TaskStackRoundTripsInOrderWithTaskTypesAndTheirParameterTypes()
     {
         var stack = new Stack<WorkflowTask>();
-        stack.Push(new WorkflowTask(KnownService.CRUD, "first"));
+        stack.Push(NewBuilder().AddBuildDocumentAndSendEmailTask(BuildDocumentAndSendEmailTaskParameters.Create("ACME",
+            new DocumentParametersSource(), new EmailParametersSource { ToAddress = "a@b" })).Saga.CurrentTask);
         stack.Push(new WorkflowBlockingTask("second", "in", "out", "{}"));
 
         var json = JsonConvert.SerializeObject(stack, new WorkflowTaskStackConverter());
         var copy = JsonConvert.DeserializeObject<Stack<WorkflowTask>>(json, new WorkflowTaskStackConverter());
 
-        Assert.Equal(new[] { "second", "first" }, copy.Select(t => t.CommandName));
+        Assert.Equal(new[] { "second", "BuildDocumentAndSendEmail" }, copy.Select(t => t.CommandName));
         Assert.IsType<WorkflowBlockingTask>(copy.Peek());
+        Assert.Equal("ACME", Assert.IsType<DocumentParametersSource>(copy.Last().Parameters["DocumentParametersSource"]).Group);
     }
 }

@@ -1,0 +1,7 @@
+namespace TELTATRO.Messaging.Core.TestSupport
+{
+    public interface IDate
+    {
+        DateTime UtcNow { get; }
+    }
+}

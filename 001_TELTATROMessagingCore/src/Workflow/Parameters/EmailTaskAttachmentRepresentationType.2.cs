@@ -1,0 +1,7 @@
+namespace TELTATRO.Messaging.Core.Workflow.Parameters
+{
+    public enum EmailTaskAttachmentRepresentationType
+    {
+        Base64
+    }
+}

@@ -1,0 +1,9 @@
+namespace TELTATRO.Messaging.Core.Workflow
+{
+    public enum SagaNotificationTargetType
+    {
+        DoNotNotify,
+        User,
+        Tenant,
+    }
+}
