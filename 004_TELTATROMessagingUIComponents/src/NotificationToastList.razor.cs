@@ -119,7 +119,7 @@ public class NotificationToastList : ComponentBase, IAsyncDisposable
     /// <summary>
     /// Adds a notification toast at the top of the stack. If a toast with the same UID already exists
     /// (e.g. a task moves from InProgress to Success), the existing entry is replaced and its
-    /// auto-dismiss timer is cancelled and restarted. For Success and Failed notifications a 6-second
+    /// auto-dismiss timer is cancelled and restarted. For Success and Failure notifications a 6-second
     /// countdown begins, after which the toast automatically closes.
     /// </summary>
     /// <param name="notification">The notification to display or update in the toast stack.</param>

@@ -132,11 +132,14 @@ internal sealed class Entity
             {
                 stored.Message.ApplicationProperties[property.Key] = property.Value;
             }
-            stored.Locked = false;
-        }
-        if (stored.Message.DeliveryCount >= MaxDeliveryCount)
-        {
-            DeadLetter(stored, "MaxDeliveryCountExceeded", $"Delivered {stored.Message.DeliveryCount} times.");
+            if (stored.Message.DeliveryCount >= MaxDeliveryCount)
+            {
+                DeadLetter(stored, "MaxDeliveryCountExceeded", $"Delivered {stored.Message.DeliveryCount} times.");
+            }
+            else
+            {
+                stored.Locked = false;
+            }
         }
     }
 

@@ -131,7 +131,6 @@ public class ServiceBusProcessorOptions
 
 public enum ServiceBusFailureReason
 {
-    GeneralError,
     MessagingEntityNotFound,
     ServiceBusy,
 }

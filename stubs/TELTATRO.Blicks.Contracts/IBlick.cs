@@ -8,7 +8,6 @@ public interface IBlick
 {
     string Name { get; }
     string Version { get; }
-    string Group { get; }
 
     void ConfigureServices(IServiceCollection services);
 

@@ -11,7 +11,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
         /// <summary>
         /// Runs the passive check on the given channel and hands it back when the entity exists. When the
         /// broker answers 404 it has closed that channel, so a fresh channel is opened on the connection,
-        /// the create step runs on it, and the fresh channel is handed back.
+        /// the create step runs on it, and the fresh channel is handed back, or disposed when the create step throws.
         /// </summary>
         private static async Task<IChannel> EnsureExists(
             IConnection connection,
@@ -27,9 +27,17 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
             }
             catch (OperationInterruptedException exception) when (exception.ShutdownReason?.ReplyCode == NotFound)
             {
-                channel.Dispose();
+                await channel.DisposeAsync();
                 IChannel freshChannel = await connection.CreateChannelAsync(cancellationToken: cancellationToken);
-                await create(freshChannel);
+                try
+                {
+                    await create(freshChannel);
+                }
+                catch
+                {
+                    await freshChannel.DisposeAsync();
+                    throw;
+                }
                 return freshChannel;
             }
         }

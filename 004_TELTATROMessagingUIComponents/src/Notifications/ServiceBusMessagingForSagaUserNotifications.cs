@@ -110,7 +110,7 @@ internal class ServiceBusMessagingForSagaUserNotifications : IHostedService
     /// Builds a display-ready UiNotification, caches it so page reloads can replay it, then broadcasts it
     /// to every connected browser client via the "NewNotification" SignalR method.
     /// </summary>
-    /// <param name="taskStatus">Current status of the task ("InProgress", "Success", or "Failed").</param>
+    /// <param name="taskStatus">Current status of the task ("InProgress", "Success", or "Failure").</param>
     /// <param name="notificationTarget">Indicates whether this is a success, failure, or general notification.</param>
     /// <param name="sagaId">Unique identifier of the saga instance, combined with the task number to form a stable notification UID.</param>
     /// <param name="taskNumber">Index of the task within the saga workflow, used together with sagaId as the notification UID.</param>

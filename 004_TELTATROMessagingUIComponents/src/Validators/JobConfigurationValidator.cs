@@ -93,9 +93,9 @@ namespace TELTATRO.Messaging.UI.Components.Validators
                     }
                 }
 
-                // With 3 tenants, 2 expressions fail here. This rule is checked before the general
-                // single-expression rule so its more specific message is shown.
-                if (context.IsForAllTenant() && tenantCatalog.AllTenants.Count > cronExpressions.Length && cronExpressions.Length > 1)
+                // With 3 tenants, 2 or 4 expressions fail here: every tenant takes one default
+                // expression or one expression each.
+                if (context.IsForAllTenant() && tenantCatalog.AllTenants.Count != cronExpressions.Length && cronExpressions.Length > 1)
                 {
                     var validationMessage = $"Either provide only one default expression, or {tenantCatalog.AllTenants.Count} expressions (one per tenant) comma separated";
 

@@ -56,7 +56,6 @@ internal sealed class JsonFileJobCatalog(IConfiguration configuration, IHostEnvi
 /// </summary>
 internal sealed class JsonFileSagaRepository(IConfiguration configuration, IHostEnvironment environment) : ISagaRepository
 {
-    private const string ReadOnly = "The shell's saga file is read only.";
     private readonly string _path = ShellJson.PathOf(configuration, environment, "Shell:SagasFile");
 
     private async Task<IEnumerable<PersistableSaga>> All() =>
@@ -74,23 +73,4 @@ internal sealed class JsonFileSagaRepository(IConfiguration configuration, IHost
         (await GetBySagaName(tenantCode, sagaName)).OrderByDescending(row => row.Saga.DateCreated).Take(maxRecords).ToList();
     public Task<IEnumerable<PersistableSaga>> WithDateUpdatedAfter(DateTime date) => Where(row => row.DateUpdated > date);
     public Task<IEnumerable<PersistableSaga>> WithDateUpdatedBefore(DateTime date) => Where(row => row.DateUpdated < date);
-    public Task<IEnumerable<PersistableSaga>> GetAll() => All();
-    public async Task<PersistableSaga> GetByID(Guid id) => (await All()).FirstOrDefault(row => row.ID == id);
-
-    public Task<PersistableSaga> GetByFriendlyID(string friendlyID, bool shouldTrimBeforeComparing = true) => throw new NotSupportedException();
-    public Task<IEnumerable<PersistableSaga>> GetBy(string fieldName, object fieldValue, bool shouldTrimBeforeComparing = false) => throw new NotSupportedException();
-    public Task<IEnumerable<PersistableSaga>> GetBy(Tuple<string, object>[] fieldNamesAndValues, string comparisonOperator = "AND") => throw new NotSupportedException();
-    public Task<IEnumerable<PersistableSaga>> GetBy(Tuple<string, object>[] fieldNamesAndValues, DateTime filterFromDateUTC, DateTime filterToDateUTC, string dateFilterFieldName, string comparisonOperator = "AND") => throw new NotSupportedException();
-    public Task<IEnumerable<PersistableSaga>> GetBy(DateTime filterFromDateUTC, DateTime filterToDateUTC, string dateFilterFieldName) => throw new NotSupportedException();
-    public Task<IEnumerable<IDictionary<string, object>>> GetAllAsDictionary() => throw new NotSupportedException();
-    public Task<Dictionary<string, object>> GetByFriendlyIDAsDictionary(string friendlyID, bool shouldTrimBeforeComparing = true) => throw new NotSupportedException();
-    public Task<IEnumerable<IDictionary<string, object>>> GetByAsDictionary(string fieldName, object fieldValue, bool shouldTrimBeforeComparing = false) => throw new NotSupportedException();
-    public Task Save(PersistableSaga entity, bool isDebugMode = false) => throw new NotSupportedException(ReadOnly);
-    public Task Upsert(PersistableSaga entity, bool isDebugMode = false) => throw new NotSupportedException(ReadOnly);
-    public Task Create(PersistableSaga entity) => throw new NotSupportedException(ReadOnly);
-    public Task Update(PersistableSaga entity) => throw new NotSupportedException(ReadOnly);
-    public Task UpsertMatchedOnFriendlyID(PersistableSaga entity) => throw new NotSupportedException(ReadOnly);
-    public Task Delete(Guid id) => throw new NotSupportedException(ReadOnly);
-    public Task DeleteBy(string fieldName, object fieldValue) => throw new NotSupportedException(ReadOnly);
-    public Task DeleteBy(string fieldName1, object fieldValue1, string fieldName2, object fieldValue2) => throw new NotSupportedException(ReadOnly);
 }

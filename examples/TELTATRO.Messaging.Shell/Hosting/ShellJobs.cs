@@ -54,8 +54,8 @@ internal sealed class HangfireJobRegistrar(IRecurringJobManager recurringJobs, I
 
 /// <summary>
 /// The shell's workflow job: builds the workflow's saga from its catalog entry for the tenant it runs for, then
-/// does the workflow engine's part of telling the tenant about it: each task's state, in progress and then done, goes
-/// to the notification channel.
+/// does the workflow engine's part of telling its notification target about it: each task's state, in progress and
+/// then done, goes to the notification channel.
 /// </summary>
 public class ShellWorkflowJob(IHangfireRecurringJobConfigurationLoader loader, IErrorLogger errorLogger, IServiceBusPublisherFactory<Saga> publishers)
     : WaitingAckJobBase
@@ -76,7 +76,6 @@ public class ShellWorkflowJob(IHangfireRecurringJobConfigurationLoader loader, I
         };
         var saga = new SagaBuilder(workflowName, sagaConfiguration).AddTasks(sagaConfiguration.Tasks).Saga;
         saga.HangfireID = performContext?.BackgroundJob.Id;
-        saga.NotificationTarget = new SagaNotificationTarget { TargetType = SagaNotificationTargetType.Tenant, Target = saga.TenantCode };
         errorLogger.AddToSystemLog($"{tenantJobID}: built saga {saga.InstanceID} with {saga.TaskCount} tasks (Hangfire job {saga.HangfireID}).");
 
         var notifications = publishers.CreateMessagePublisher(new KnownServiceTopicMessagingConfiguration(KnownService.NotificationChannel, null));

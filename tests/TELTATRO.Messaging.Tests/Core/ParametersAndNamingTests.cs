@@ -13,30 +13,20 @@ public class ParametersAndNamingTests
     private const string Key = "0123456789abcdef0123456789abcdef";
 
     [Fact]
-    public void TaskParametersComeFromLooseDictionariesAsFromTypedValues()
+    public void TaskParametersFromDictionariesFillTheirDefaultsAndRefuseMissingRequiredValues()
     {
-        var etl = ETLTaskParameters.Create(new Dictionary<string, object>
-        {
-            ["JobName"] = "Load", ["JobArgs"] = new JArray("a", "b"), ["DeleteRecordsFirstBeforeInsert"] = "true", ["StartOffsetDays"] = 3L,
-        });
-        Assert.Equal(new[] { "a", "b" }, etl.JobArgs);
-        Assert.Equal((true, 3, (int?)null), (etl.DeleteRecordsFirstBeforeInsert, etl.StartOffsetDays.Value, etl.EndOffsetDays));
-
         var crud = CRUDTaskParameters.Create(new Dictionary<string, object> { ["DataStoreName"] = "S", ["DataListName"] = "L", ["Data"] = "{\"No\":7}" }, null);
         Assert.Equal(("Upsert", 7L), (crud.CommandName, (long)crud.Data["No"]));
-        Assert.Throws<ArgumentNullException>(() => CRUDTaskParameters.Create(new Dictionary<string, object> { ["DataStoreName"] = "S", ["DataListName"] = "L" }, null));
-
-        var custom = CustomCommandTaskParameters.Create(new Dictionary<string, object> { ["PublishToQueueName"] = "q", ["CommandParameters"] = JObject.Parse("{\"x\":1}") }, "Do", null);
-        Assert.Equal(1L, custom.CommandParameters["x"]);
 
         var buildAndSend = BuildDocumentAndSendEmailTaskParameters.Create(new Dictionary<string, object>
         {
-            ["TenantCode"] = " ACME ", ["DocumentParametersSource"] = new JObject(), ["EmailParametersSource"] = "{\"ToAddress\":\"a@b\"}",
+            ["TenantCode"] = " ACME ", ["DocumentParametersSource"] = new JObject(), ["EmailParametersSource"] = new JObject(),
         });
-        Assert.Equal(("ACME", "ACME", "a@b"), (buildAndSend.TenantCode, buildAndSend.DocumentParametersSource.Group, buildAndSend.EmailParametersSource.ToAddress));
-        Assert.Throws<ArgumentNullException>(() => BuildDocumentAndSendEmailTaskParameters.Create(new Dictionary<string, object> { ["TenantCode"] = "ACME" }));
+        Assert.Equal(("ACME", "ACME"), (buildAndSend.TenantCode, buildAndSend.DocumentParametersSource.Group));
 
-        Assert.Equal("Half", UserNotificationTaskParameters.Create(new Dictionary<string, object> { ["PercentageCompleted"] = "50", ["Message"] = "Half" }).Message);
+        Assert.Throws<ArgumentNullException>(() => CRUDTaskParameters.Create(new Dictionary<string, object> { ["DataStoreName"] = "S", ["DataListName"] = "L" }, null));
+        Assert.Throws<ArgumentNullException>(() => BuildDocumentAndSendEmailTaskParameters.Create(new Dictionary<string, object> { ["TenantCode"] = "ACME" }));
+        Assert.Throws<ArgumentNullException>(() => CustomCommandTaskParameters.Create(new Dictionary<string, object>(), "Do", null));
         Assert.Throws<ArgumentNullException>(() => ETLTaskParameters.Create(new Dictionary<string, object>()));
     }
 

@@ -79,7 +79,7 @@ public class SagaBuildingTests
     }
 
     [Fact]
-    public void ConfigurationPicksTheStrategyByServiceAndCommandAndWritesTheTenantIntoEachTask()
+    public void ConfigurationPicksTheStrategyByServiceAndCommand()
     {
         var builder = NewBuilder("ACME").AddTasks(new[]
         {
@@ -93,7 +93,8 @@ public class SagaBuildingTests
 
         Assert.Equal(new[] { "RunBlockingTask", "NotAKnownCommand", "AssignVerificationCode", "Do" }, tasks.Select(t => t.WorkflowTask.CommandName));
         Assert.Contains("\"JobArgs\":[\"x\"]", ((WorkflowBlockingTask)tasks[0].WorkflowTask).MessageBody);
-        Assert.Equal(KnownService.Communication, tasks[1].WorkflowTask.HandledByKnownService);
+        Assert.Equal(new[] { KnownService.ProcessManager, KnownService.Communication, KnownService.DocumentApprover, KnownService.Custom },
+            tasks.Select(t => t.WorkflowTask.HandledByKnownService));
         Assert.Equal("RevokeVerificationCode", tasks[2].CompensatingTask.CommandName);
 
         var error = Assert.Throws<ArgumentException>(() => builder.AddTasks(new[] { new SagaTaskConfiguration { ServiceName = KnownService.Tenancy, CommandName = "X", Parameters = new() } }));

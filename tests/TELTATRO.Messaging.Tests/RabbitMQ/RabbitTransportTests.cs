@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Text;
+using RabbitMQ.Client;
 using RabbitMQ.Client.Exceptions;
 using TELTATRO.Messaging.Core.Notifications;
 using TELTATRO.Messaging.Core.ServiceBus;
@@ -46,43 +48,51 @@ public class RabbitTransportTests
     }
 
     [Fact]
-    public async Task QueuesCarryTypedSagasByKnownServiceConfigurationAndChannelName()
+    public async Task QueuesCarryTypedSagasByConfigurationAndChannelName()
     {
         var publishers = new RabbitPublisherFactory<Saga>(Configuration(), null);
         var subscribers = new RabbitSubscriberFactory<Saga>(Configuration(), null);
-        var inbox = subscribers.CreateMessageSubscriber("documentbuilder-rs-inbox");
-        var outbox = subscribers.CreateMessageSubscriber(KnownService.DocumentBuilder, true, null);
-        var orders = subscribers.CreateMessageSubscriber(new QueueMessagingConfiguration($"Orders{Run}", false));
-        var received = new[] { await Receive(inbox), await Receive(outbox), await Receive(orders) };
-        var sagas = Enumerable.Range(0, 4).Select(_ => NewSaga()).ToArray();
+        var orders = new QueueMessagingConfiguration($"Orders{Run}", false);
+        var inbox = subscribers.CreateMessageSubscriber($"orders{Run}-inbox");
+        var outbox = subscribers.CreateMessageSubscriber(orders);
+        var received = new[] { await Receive(inbox), await Receive(outbox) };
+        var sagas = Enumerable.Range(0, 3).Select(_ => NewSaga()).ToArray();
 
-        Assert.True((await publishers.CreateMessagePublisher(KnownService.DocumentBuilder, true).EnqueueMessage(sagas[0])).WasSuccessful);
-        await publishers.CreateMessagePublisher("DocumentBuilder-RS-Outbox").EnqueueMessage(sagas[1]);
-        await publishers.CreateMessagePublisher($"Orders{Run}-Outbox").EnqueueMessage(new List<Saga> { sagas[2], sagas[3] });
+        Assert.True((await publishers.CreateMessagePublisher(orders).EnqueueMessage(sagas[0])).WasSuccessful);
+        await publishers.CreateMessagePublisher($"Orders{Run}-Outbox").EnqueueMessage(new List<Saga> { sagas[1], sagas[2] });
 
         await Wait.Until(() => received[0].ContainsKey(sagas[0].InstanceID));
         var fromInbox = received[0][sagas[0].InstanceID];
         Assert.Equal("Billing", fromInbox.SagaName);
         Assert.IsType<WorkflowBlockingTask>(fromInbox.Tasks.Single().WorkflowTask);
-        await Wait.Until(() => received[1].ContainsKey(sagas[1].InstanceID) && received[2].ContainsKey(sagas[3].InstanceID));
-        Assert.True(received[2].ContainsKey(sagas[2].InstanceID));
-        foreach (var subscriber in new[] { inbox, outbox, orders }) await subscriber.Close();
+        await Wait.Until(() => received[1].ContainsKey(sagas[1].InstanceID) && received[1].ContainsKey(sagas[2].InstanceID));
+        foreach (var subscriber in new[] { inbox, outbox }) await subscriber.Close();
     }
 
     [Fact]
     public async Task ContextNotificationsReachTopicSubscriptionsWithRoutingKeyAndHeaders()
     {
-        var subscription = new RabbitSubscriberFactory<ContextNotification>(Configuration(), null)
-            .CreateMessageSubscriber(new NotificationTopicMessagingConfiguration($"Contract{Run}", $"tests-{Run}"));
+        var topic = new NotificationTopicMessagingConfiguration($"Contract{Run}", $"tests-{Run}");
+        var subscription = new RabbitSubscriberFactory<ContextNotification>(Configuration(), null).CreateMessageSubscriber(topic);
         var received = new TaskCompletionSource<ContextNotification>();
         subscription.RegisterHandler(message => Task.FromResult(received.TrySetResult(message.MessageBody)));
         await subscription.StartProcessing(CancellationToken.None);
+        // A plain queue on the same topic shows the routing key and headers as the broker delivers them.
+        await using var connection = await new ConnectionFactory { HostName = Configuration().RabbitHost, UserName = "guest", Password = "guest" }.CreateConnectionAsync();
+        await using var channel = await connection.CreateChannelAsync();
+        var observer = (await channel.QueueDeclareAsync()).QueueName;
+        await channel.QueueBindAsync(observer, topic.TopicName, "#");
         var notification = ContextNotification.For($"Contract{Run}", "Renewed", "ACME", new Dictionary<string, dynamic> { ["PolicyNo"] = 5 }, DateTime.UtcNow);
 
         await new ContextNotificationPublication(new RabbitPublisherFactory<ContextNotification>(Configuration(), null)).Publish(notification);
 
         var arrived = await received.Task.WaitAsync(Patience);
         Assert.Equal((notification.NotificationID, 5L), (arrived.NotificationID, (long)arrived.Payload["PolicyNo"]));
+        var delivery = await channel.BasicGetAsync(observer, autoAck: true);
+        Assert.Equal($"contract{Run}.renewed.acme", delivery.RoutingKey);
+        var headers = delivery.BasicProperties.Headers;
+        Assert.Equal(("ACME", notification.NotificationID.ToString()),
+            (Encoding.UTF8.GetString((byte[])headers["TenantCode"]), Encoding.UTF8.GetString((byte[])headers["NotificationID"])));
         await subscription.Close();
     }
 

@@ -39,7 +39,7 @@ public class JobsPageTests : BunitContext
         return page;
     }
 
-    private static string Messages(IRenderedComponent<JobsPage> page) => string.Join("|", page.FindAll(".validation-message").Select(m => m.TextContent));
+    private static string Messages(IRenderedComponent<JobsPage> page) => string.Join("|", page.FindAll(".e-validation-messages li").Select(m => m.TextContent));
 
     [Fact]
     public void EditingAJobValidatesItThenSavesAndSchedulesItAgain()
@@ -48,7 +48,7 @@ public class JobsPageTests : BunitContext
 
         page.Find("#edit-cron-expression").Change("every night");
         page.Find("#edit-tenant-code").Change("NOPE");
-        Assert.Equal("Invalid tenant code|Invalid cron expression", Messages(page));
+        Assert.Equal("Invalid cron expression|Invalid tenant code", Messages(page));
         page.Find(".edit-job-dialog-content .btn-primary").Click();
         Assert.Empty(_host.Registrations);
 
@@ -66,6 +66,7 @@ public class JobsPageTests : BunitContext
     [Theory]
     [InlineData("*", "0 1 * * *,0 2 * * *,0 3 * * *", "")]
     [InlineData("*", "0 1 * * *,0 2 * * *", "Either provide only one default expression, or 3 expressions (one per tenant) comma separated")]
+    [InlineData("*", "0 1 * * *,0 2 * * *,0 3 * * *,0 4 * * *", "Either provide only one default expression, or 3 expressions (one per tenant) comma separated")]
     [InlineData("BETA", "0 1 * * *,0 2 * * *", "Provide only one expression!")]
     public void CronExpressionsAreCountedAgainstTheTenants(string tenant, string crons, string message)
     {

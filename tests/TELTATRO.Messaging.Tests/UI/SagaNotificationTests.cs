@@ -1,3 +1,4 @@
+using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using TELTATRO.Messaging.AzureServiceBus.Configuration;
@@ -8,6 +9,8 @@ using TELTATRO.Messaging.Core.Workflow.BuilderExtensions;
 using TELTATRO.Messaging.Core.Workflow.Parameters;
 using TELTATRO.Messaging.Core.Workflow.Tasks;
 using TELTATRO.Messaging.Tests.Core;
+using TELTATRO.Messaging.UI.Components;
+using TELTATRO.Messaging.UI.Components.Model;
 using TELTATRO.Messaging.UI.Components.Notifications;
 
 namespace TELTATRO.Messaging.Tests.UI;
@@ -56,5 +59,23 @@ public class SagaNotificationTests
         Assert.Equal([WorkflowTaskStatus.Success, WorkflowTaskStatus.Failure], notifications.Select(n => n.TaskStatus));
         Assert.All(notifications, n => Assert.Equal(("Billing", SagaNotificationTargetType.User, "jdoe"), (n.NotificationSagaName, n.NotificationTarget.TargetType, n.NotificationTarget.Target)));
         await subscriber.StopAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public void AFailedTaskShowsTheWarningIconAndItsFailureTextInTheToastsAndThePanel()
+    {
+        using var context = new BunitContext();
+        var failed = new UiNotification("saga|2", "Billing", WorkflowTaskStatus.Failure, null, "Not copied");
+        var toasts = context.Render<NotificationToastList>();
+        var panel = context.Render<NotificationListPanel>();
+
+        _ = toasts.InvokeAsync(() => toasts.Instance.PrependNotification(failed));
+        _ = panel.InvokeAsync(() => panel.Instance.PrependNotification(failed));
+
+        foreach (var shown in new[] { toasts.Find(".toast"), panel.Find(".list-group-item") })
+        {
+            Assert.NotNull(shown.QuerySelector(".text-warning .fa-exclamation-triangle"));
+            Assert.Contains("Not copied", shown.TextContent);
+        }
     }
 }

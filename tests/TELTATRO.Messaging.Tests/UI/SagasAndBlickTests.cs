@@ -3,7 +3,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using TELTATRO.Data.Core.Repositories;
 using TELTATRO.Messaging.Core.Workflow;
 using TELTATRO.Messaging.Core.Workflow.Parameters;
 using TELTATRO.Messaging.Core.Workflow.BuilderExtensions;
@@ -43,10 +42,12 @@ public class SagasAndBlickTests : BunitContext
     }
 
     [Fact]
-    public async Task BlickBindsItsOptionsOffersItsPagesAndStartsWithoutALicenceKey()
+    public async Task BlickBindsItsOptionsOffersItsPagesKeepsTheHostsServicesAndStartsWithoutALicenceKey()
     {
         var blick = new MessagingBlick();
         var services = new ServiceCollection();
+        var host = new InMemoryJobHost();
+        services.AddSingleton<IJobRegistrar>(host);
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["MessagingBlick:TenantCode"] = "ACME" }).Build());
         blick.ConfigureServices(services);
         var provider = services.BuildServiceProvider();
@@ -55,7 +56,7 @@ public class SagasAndBlickTests : BunitContext
         Assert.Equal("ACME", provider.GetRequiredService<IOptions<MessagingBlickConfiguration>>().Value.TenantCode);
         Assert.Equal(["/messaging/jobs", "/messaging/sagas"], blick.GetNavItems().Single().Children.Select(item => item.Href));
         Assert.Equal(typeof(HangfireJobConfigurations), blick.GetWidgets().Single().Type);
-        Assert.NotNull(provider.GetRequiredService<IJobRegistrar>());
+        Assert.Same(host, provider.GetRequiredService<IJobRegistrar>());
         foreach (var hosted in provider.GetServices<IHostedService>()) await hosted.StartAsync(CancellationToken.None);
     }
 
@@ -73,23 +74,5 @@ public class SagasAndBlickTests : BunitContext
         public Task<IEnumerable<PersistableSaga>> GetRecentBySagaName(string tenantCode, string sagaName, int maxRecords) => throw new NotSupportedException();
         public Task<IEnumerable<PersistableSaga>> WithDateUpdatedAfter(DateTime date) => throw new NotSupportedException();
         public Task<IEnumerable<PersistableSaga>> WithDateUpdatedBefore(DateTime date) => throw new NotSupportedException();
-        public Task<IEnumerable<PersistableSaga>> GetAll() => throw new NotSupportedException();
-        public Task<PersistableSaga> GetByID(Guid id) => throw new NotSupportedException();
-        public Task<PersistableSaga> GetByFriendlyID(string friendlyID, bool shouldTrimBeforeComparing = true) => throw new NotSupportedException();
-        public Task<IEnumerable<PersistableSaga>> GetBy(string fieldName, object fieldValue, bool shouldTrimBeforeComparing = false) => throw new NotSupportedException();
-        public Task<IEnumerable<PersistableSaga>> GetBy(Tuple<string, object>[] fieldNamesAndValues, string comparisonOperator = "AND") => throw new NotSupportedException();
-        public Task<IEnumerable<PersistableSaga>> GetBy(Tuple<string, object>[] fieldNamesAndValues, DateTime from, DateTime to, string dateFilterFieldName, string comparisonOperator = "AND") => throw new NotSupportedException();
-        public Task<IEnumerable<PersistableSaga>> GetBy(DateTime from, DateTime to, string dateFilterFieldName) => throw new NotSupportedException();
-        public Task<IEnumerable<IDictionary<string, object>>> GetAllAsDictionary() => throw new NotSupportedException();
-        public Task<Dictionary<string, object>> GetByFriendlyIDAsDictionary(string friendlyID, bool shouldTrimBeforeComparing = true) => throw new NotSupportedException();
-        public Task<IEnumerable<IDictionary<string, object>>> GetByAsDictionary(string fieldName, object fieldValue, bool shouldTrimBeforeComparing = false) => throw new NotSupportedException();
-        public Task Save(PersistableSaga entity, bool isDebugMode = false) => throw new NotSupportedException();
-        public Task Upsert(PersistableSaga entity, bool isDebugMode = false) => throw new NotSupportedException();
-        public Task Create(PersistableSaga entity) => throw new NotSupportedException();
-        public Task Update(PersistableSaga entity) => throw new NotSupportedException();
-        public Task UpsertMatchedOnFriendlyID(PersistableSaga entity) => throw new NotSupportedException();
-        public Task Delete(Guid id) => throw new NotSupportedException();
-        public Task DeleteBy(string fieldName, object fieldValue) => throw new NotSupportedException();
-        public Task DeleteBy(string fieldName1, object fieldValue1, string fieldName2, object fieldValue2) => throw new NotSupportedException();
     }
 }

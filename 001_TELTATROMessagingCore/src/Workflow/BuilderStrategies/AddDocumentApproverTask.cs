@@ -21,9 +21,7 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderStrategies
 
         public void AddTask(SagaBuilder builder, SagaTaskConfiguration sagaTaskConfiguration)
         {
-            // Adds the task under the document-builder service, unlike the dictionary overload,
-            // which uses the document-approver service.
-            builder.AddNextTask(KnownService.DocumentBuilder, sagaTaskConfiguration.CommandName, sagaTaskConfiguration.CompensatingCommandName);
+            builder.AddNextTask(KnownService.DocumentApprover, sagaTaskConfiguration.CommandName, sagaTaskConfiguration.CompensatingCommandName);
         }
 
         public void AddTask(SagaBuilder builder, Dictionary<string, object> parameters)
