@@ -78,7 +78,8 @@ public class RabbitTransportTests
         subscription.RegisterHandler(message => Task.FromResult(received.TrySetResult(message.MessageBody)));
         await subscription.StartProcessing(CancellationToken.None);
         // A plain queue on the same topic shows the routing key and headers as the broker delivers them.
-        await using var connection = await new ConnectionFactory { HostName = Configuration().RabbitHost, UserName = "guest", Password = "guest" }.CreateConnectionAsync();
+        var rabbit = Configuration();
+        await using var connection = await new ConnectionFactory { HostName = rabbit.RabbitHost, UserName = rabbit.RabbitUsername, Password = rabbit.RabbitPassword }.CreateConnectionAsync();
         await using var channel = await connection.CreateChannelAsync();
         var observer = (await channel.QueueDeclareAsync()).QueueName;
         await channel.QueueBindAsync(observer, topic.TopicName, "#");
