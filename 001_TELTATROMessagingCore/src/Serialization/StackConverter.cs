@@ -22,6 +22,7 @@ namespace TELTATRO.Messaging.Core.Serialization
         public override TStack ReadJson(JsonReader reader, Type objectType, TStack existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
             serializer.TypeNameHandling = TypeNameHandling.Objects;
+            serializer.SerializationBinder = new ExpectedTypesSerializationBinder();
 
             var array = serializer.Deserialize<List<WorkflowTask>>(reader);
             if (array == null)

@@ -51,7 +51,9 @@ public class ParametersAndNamingTests
     {
         Assert.Throws<ArgumentException>(() => EmailTaskParameters.Create("SendEmail", "ACME", null, "a@b", "S", "C", null, null, null, emailServerPassword: "p", aesEncryptionKey: "short"));
         Assert.Throws<ArgumentNullException>(() => EmailTaskParameters.Create("SendEmail", "ACME", null, "a@b", null, "C", null, null, null));
-        Assert.False(EmailTaskParameters.Create("SendEmail", "ACME", null, "a@b", "S", "C", null, null, null).HaveEmailServerPassword);
+        var withoutPasswordOrAttachments = EmailTaskParameters.Create("SendEmail", "ACME", null, "a@b", "S", "C", null, null, null);
+        Assert.False(withoutPasswordOrAttachments.HaveEmailServerPassword);
+        Assert.Empty(withoutPasswordOrAttachments.GetAssignedEmailTaskAttachments());
     }
 
     [Fact]

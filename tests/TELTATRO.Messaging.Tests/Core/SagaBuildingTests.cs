@@ -56,6 +56,8 @@ public class SagaBuildingTests
         Assert.True(saga.NotifySagaExecutionCoordinatorWhenStateChanges);
         Assert.Equal(new[] { SagaNotificationTargetType.User.ToString(), "jdoe" }, new[] { saga.NotificationTarget.TargetType.ToString(), saga.NotificationTarget.Target });
         Assert.Equal((12, 0, "SendEmail"), (saga.PendingTaskCount, saga.DoneTaskCount, saga.CurrentTask.CommandName));
+        Assert.Equal(KnownService.DocumentApprover, NewBuilder().BuildDocumentApproverTask(DocumentApproverTaskParameters.Create(
+            "AssignVerificationCode", null, "QR", "https://docs/1", "{}", "application/pdf")).Saga.CurrentTask.HandledByKnownService);
     }
 
     [Fact]
@@ -143,5 +145,8 @@ public class SagaBuildingTests
         Assert.Equal(new[] { "second", "BuildDocumentAndSendEmail" }, copy.Select(t => t.CommandName));
         Assert.IsType<WorkflowBlockingTask>(copy.Peek());
         Assert.Equal("ACME", Assert.IsType<DocumentParametersSource>(copy.Last().Parameters["DocumentParametersSource"]).Group);
+
+        var otherType = json.Replace("DocumentBuilder.Contracts.DocumentParametersSource, DocumentBuilder.Contracts", "System.Text.StringBuilder, System.Private.CoreLib");
+        Assert.Throws<JsonSerializationException>(() => JsonConvert.DeserializeObject<Stack<WorkflowTask>>(otherType, new WorkflowTaskStackConverter()));
     }
 }

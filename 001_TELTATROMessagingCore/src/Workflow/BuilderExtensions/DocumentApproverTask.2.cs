@@ -47,9 +47,9 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
 
         public static SagaBuilder BuildDocumentApproverTask(this SagaBuilder sagaBuilder, DocumentApproverTaskParameters taskParameters)
         {
-            // Adds the task under the document-builder service and with no compensating task,
-            // unlike the other overload.
-            WorkflowTask task = new WorkflowTask(KnownService.DocumentBuilder, taskParameters.CommandName);
+            // Adds the task under the document-approver service, as the other overload does, but with
+            // no compensating task.
+            WorkflowTask task = new WorkflowTask(KnownService.DocumentApprover, taskParameters.CommandName);
             var taskParams = new Dictionary<string, object>()
             {
                 { "ID", sagaBuilder.Saga.InstanceID },

@@ -55,7 +55,7 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderExtensions
         /// <param name="taskParameters">The task parameters object.</param>
         public static SagaBuilder BuildDocumentApproverTask(this SagaBuilder sagaBuilder, DocumentApproverTaskParameters taskParameters)
         {
-            var task = new WorkflowTask(KnownService.DocumentBuilder, taskParameters.CommandName);
+            var task = new WorkflowTask(KnownService.DocumentApprover, taskParameters.CommandName);
 
 			//Notice we are including the identifer for the sagaBuilde.Saga i.e. JobInstanceID "_id", "ID" and "SagaInstanceID" in our tasks.
 

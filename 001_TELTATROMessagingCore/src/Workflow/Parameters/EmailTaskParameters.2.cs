@@ -89,7 +89,7 @@ namespace TELTATRO.Messaging.Core.Workflow.Parameters
 				FromName = fromName,
 				EmailServerUsername = emailServerUsername,
 
-                AttachmentsJSON = JsonConvert.SerializeObject(attachments)
+                AttachmentsJSON = JsonConvert.SerializeObject(attachments ?? Array.Empty<EmailTaskAttachment>())
             };
 
 			if (!emailServerPassword.IsNullOrEmpty())

@@ -76,7 +76,7 @@ namespace TELTATRO.Messaging.Core.Workflow.Parameters
                 FromAddress = fromAddress,
                 FromName = fromName,
                 EmailServerUsername = emailServerUsername,
-                AttachmentsJSON = JsonConvert.SerializeObject(attachments)
+                AttachmentsJSON = JsonConvert.SerializeObject(attachments ?? Array.Empty<EmailTaskAttachment>())
             };
 
             if (!emailServerPassword.IsNullOrEmpty())
