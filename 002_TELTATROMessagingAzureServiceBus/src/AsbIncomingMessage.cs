@@ -1,4 +1,5 @@
 using Azure.Messaging.ServiceBus;
+using TELTATRO.Messaging.Core.Serialization;
 using TELTATRO.Messaging.Core.ServiceBus;
 using Newtonsoft.Json;
 using System;
@@ -30,6 +31,7 @@ public class AsbIncomingMessage<TMessageBody>: IIncomingMessage<TMessageBody> wh
 			DeserializedBody = JsonConvert.DeserializeObject<TMessageBody>(SerializedMessageBody, new JsonSerializerSettings()
 			{
 				TypeNameHandling = TypeNameHandling.Auto,
+				SerializationBinder = new ExpectedTypesSerializationBinder(typeof(TMessageBody)),
                 Error = HandleDeserializationError
 			});
 			if (Errors.Any())

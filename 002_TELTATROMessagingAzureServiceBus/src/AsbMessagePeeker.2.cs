@@ -21,7 +21,7 @@ public class AsbMessagePeeker<TMessageBody> : IMessagePeeker<TMessageBody> where
     /// </summary>
     public async Task<TMessageBody> PeekFirstMessageInQueue(string queueName)
     {
-        var          serviceBusClient = new ServiceBusClient(_serviceBusConfiguration.ConnectionString);
+        await using var serviceBusClient = new ServiceBusClient(_serviceBusConfiguration.ConnectionString);
         var          messageReceiver  = serviceBusClient.CreateReceiver(queueName);
         var          receivedMessage  = await messageReceiver.PeekMessageAsync();
         var          incomingMessage  = new AsbIncomingMessage<TMessageBody>(receivedMessage);
@@ -32,7 +32,7 @@ public class AsbMessagePeeker<TMessageBody> : IMessagePeeker<TMessageBody> where
 
     public async Task<IEnumerable<TMessageBody>> PeekMessagesInQueue(string queueName, int maxMessageCount)
     {
-        var serviceBusClient = new ServiceBusClient(_serviceBusConfiguration.ConnectionString);
+        await using var serviceBusClient = new ServiceBusClient(_serviceBusConfiguration.ConnectionString);
         var messageReceiver  = serviceBusClient.CreateReceiver(queueName);
 
         var receivedMessages = await messageReceiver.PeekMessagesAsync(maxMessageCount);
@@ -43,7 +43,7 @@ public class AsbMessagePeeker<TMessageBody> : IMessagePeeker<TMessageBody> where
         {
             var receivedMessage = receivedMessages[i];
             // A body that fails to deserialize throws here, so CloseAsync below is skipped for
-            // that call.
+            // that call; disposing the client still closes the receiver with it.
             var incomingMessage = new AsbIncomingMessage<TMessageBody>(receivedMessage);
             returnMessages[i] = incomingMessage.MessageBody;
         }

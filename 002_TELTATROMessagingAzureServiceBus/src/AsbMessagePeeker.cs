@@ -19,7 +19,7 @@ public class AsbMessagePeeker<TMessageBody> : IMessagePeeker<TMessageBody> where
 
 	public async Task<TMessageBody> PeekFirstMessageInQueue(string queueName)
 	{
-		var client = new ServiceBusClient(_serviceBusConfiguration.ConnectionString);
+		await using var client = new ServiceBusClient(_serviceBusConfiguration.ConnectionString);
 		var messageReceiver = client.CreateReceiver(queueName);
 		var asbMessage = await messageReceiver.PeekMessageAsync();
 		var incomingMessage = new AsbIncomingMessage<TMessageBody>(asbMessage);
@@ -29,7 +29,7 @@ public class AsbMessagePeeker<TMessageBody> : IMessagePeeker<TMessageBody> where
 
 	public async Task<IEnumerable<TMessageBody>> PeekMessagesInQueue(string queueName, int maxMessageCount)
 	{
-		var client = new ServiceBusClient(_serviceBusConfiguration.ConnectionString);
+		await using var client = new ServiceBusClient(_serviceBusConfiguration.ConnectionString);
 		var messageReceiver = client.CreateReceiver(queueName);
 		var asbMessages = await messageReceiver.PeekMessagesAsync(maxMessageCount);
 		var returnMessages = new TMessageBody[asbMessages.Count];

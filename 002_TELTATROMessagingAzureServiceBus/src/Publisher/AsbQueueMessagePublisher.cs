@@ -156,7 +156,7 @@ internal class AsbQueueMessagePublisher<TMessageBody> : IMessagePublisher<TMessa
             // Reached only when the lifetime token was cancelled; a cancellation from anything
             // else falls through to the rethrow below. Bodies are joined with "---" lines, and the
             // whole text is cut at 4000 characters.
-            return LogCancelledPublishAndReturnFailure(string.Join(Environment.NewLine + "---" + Environment.NewLine, serializedBodies), oce);
+            return LogCancelledPublishAndReturnFailure(string.Join(Environment.NewLine + "---" + Environment.NewLine, serializedBodies.Select(MessageBodyLogText.ForLog)), oce);
         }
         catch (Exception e)
         {
@@ -221,7 +221,7 @@ internal class AsbQueueMessagePublisher<TMessageBody> : IMessagePublisher<TMessa
         {
             // serializedMessageBody is still null if the exception came before serialization
             // completed. The log then shows "<not serialized>".
-            return LogCancelledPublishAndReturnFailure(serializedMessageBody, oce);
+            return LogCancelledPublishAndReturnFailure(serializedMessageBody == null ? null : MessageBodyLogText.ForLog(serializedMessageBody), oce);
         }
         catch (Exception e)
         {

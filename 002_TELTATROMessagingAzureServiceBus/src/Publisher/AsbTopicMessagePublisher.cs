@@ -121,7 +121,7 @@ internal class AsbTopicMessagePublisher<TMessageBody> : IMessagePublisher<TMessa
         {
             // Only a lifetime-token cancellation becomes a failed response. Other cancellations
             // are logged and rethrown below.
-            return LogCancelledPublishAndReturnFailure(string.Join(Environment.NewLine + "---" + Environment.NewLine, serializedBodies), oce);
+            return LogCancelledPublishAndReturnFailure(string.Join(Environment.NewLine + "---" + Environment.NewLine, serializedBodies.Select(MessageBodyLogText.ForLog)), oce);
         }
         catch (Exception e)
         {
@@ -174,7 +174,7 @@ internal class AsbTopicMessagePublisher<TMessageBody> : IMessagePublisher<TMessa
         {
             // The body is still null if the exception came before serialization completed, and the
             // log then shows "<not serialized>".
-            return LogCancelledPublishAndReturnFailure(serializedMessageBody, oce);
+            return LogCancelledPublishAndReturnFailure(serializedMessageBody == null ? null : MessageBodyLogText.ForLog(serializedMessageBody), oce);
         }
         catch (Exception e)
         {

@@ -26,6 +26,8 @@ internal class AsbQueueMessageSubscriber<TMessageBody> : IMessageSubscriber<TMes
 
     private Func<IIncomingMessage<TMessageBody>, Task> _handler;
 
+    private ServiceBusClient _client;
+
     private ServiceBusProcessor _processor;
 
     internal AsbQueueMessageSubscriber(IServiceBusConfiguration configuration,
@@ -59,8 +61,8 @@ internal class AsbQueueMessageSubscriber<TMessageBody> : IMessageSubscriber<TMes
             throw new NullReferenceException(nameof(IServiceBusConfiguration));
 
 
-        var client = new ServiceBusClient(_configuration.ConnectionString);
-        _processor = client.CreateProcessor(MessageExchangeSubscribersChannelName, new ServiceBusProcessorOptions
+        _client = new ServiceBusClient(_configuration.ConnectionString);
+        _processor = _client.CreateProcessor(MessageExchangeSubscribersChannelName, new ServiceBusProcessorOptions
         {
             ReceiveMode = _configuration.UsePeekAndLock
                 ? ServiceBusReceiveMode.PeekLock
@@ -109,6 +111,7 @@ internal class AsbQueueMessageSubscriber<TMessageBody> : IMessageSubscriber<TMes
         _processor.ProcessMessageAsync -= MessageHandler;
         _processor.ProcessErrorAsync   -= ExceptionHandler;
         await _processor.DisposeAsync();
+        await _client.DisposeAsync();
     }
 
     public string MessageExchangeSubscribersChannelName { get; }

@@ -18,6 +18,7 @@ internal class AsbQueueMessageSubscriber<TMessageBody>: IMessageSubscriber<TMess
 	public string MessageExchangeSubscribersChannelName { get; }
 
 	private Func<IIncomingMessage<TMessageBody>, Task> _handler;
+	private ServiceBusClient _client;
 	private ServiceBusProcessor _processor;
 
 	private readonly HashSet<long> _skip = [];
@@ -48,8 +49,8 @@ internal class AsbQueueMessageSubscriber<TMessageBody>: IMessageSubscriber<TMess
 		{
 			throw new NullReferenceException(nameof(IServiceBusConfiguration));
 		}
-		var client = new ServiceBusClient(_configuration.ConnectionString);
-		_processor = client.CreateProcessor(MessageExchangeSubscribersChannelName, new ServiceBusProcessorOptions
+		_client = new ServiceBusClient(_configuration.ConnectionString);
+		_processor = _client.CreateProcessor(MessageExchangeSubscribersChannelName, new ServiceBusProcessorOptions
 		{
 			ReceiveMode = _configuration.UsePeekAndLock ? ServiceBusReceiveMode.PeekLock : ServiceBusReceiveMode.ReceiveAndDelete,
 			MaxConcurrentCalls = _configuration.MaxConcurrentCalls == 0 ? 1 : _configuration.MaxConcurrentCalls,
@@ -88,6 +89,7 @@ internal class AsbQueueMessageSubscriber<TMessageBody>: IMessageSubscriber<TMess
 		_processor.ProcessMessageAsync -= MessageHandler;
 		_processor.ProcessErrorAsync -= ExceptionHandler;
 		await _processor.DisposeAsync();
+		await _client.DisposeAsync();
 	}
 
 	private async Task MessageHandler(ProcessMessageEventArgs messageEventArgs)

@@ -2,7 +2,7 @@ using TELTATRO.Common;
 using TELTATRO.Common.Logging;
 using TELTATRO.Messaging.Core.ServiceBus;
 using TELTATRO.Messaging.Core.ServiceBus.Configuration;
-using static TELTATRO.Common.OtherExtensions.ObjectToJsonConverters;
+using TELTATRO.Messaging.AzureServiceBus.Configuration;
 
 namespace TELTATRO.Messaging.AzureServiceBus.Subscriber;
 
@@ -19,7 +19,7 @@ public class AsbSubscriberFactory<TMessageBody> : IServiceBusSubscriberFactory<T
             
         // The configuration is logged before validation, so a null or incomplete configuration
         // still shows up in the system log.
-        _errorLogger?.AddToSystemLog($"AsbSubscriberFactory<{typeof(TMessageBody).Name}>: serviceBusConfiguration = " + serviceBusConfiguration?.ObjectToJson());
+        _errorLogger?.AddToSystemLog($"AsbSubscriberFactory<{typeof(TMessageBody).Name}>: serviceBusConfiguration = " + serviceBusConfiguration.ToLogText());
 
         if (_serviceBusConfiguration == null) throw new ArgumentNullException(nameof(serviceBusConfiguration));
         if (string.IsNullOrEmpty(_serviceBusConfiguration?.ConnectionString)) throw new ArgumentException("ServiceBusConnection has no ConnectionString");

@@ -22,7 +22,11 @@ internal class AsbTopicMessageSubscriber<TMessageBody> : IMessageSubscriber<TMes
 
     private Func<IIncomingMessage<TMessageBody>, Task> _handler;
 
+    private ServiceBusClient _client;
+
     private ServiceBusProcessor _processor;
+
+    private int _recovering;
 
     internal AsbTopicMessageSubscriber(IServiceBusConfiguration configuration,
         TopicMessagingConfiguration      knownServiceMessagingConfiguration, IErrorLogger errorLogger)
@@ -92,10 +96,10 @@ internal class AsbTopicMessageSubscriber<TMessageBody> : IMessageSubscriber<TMes
     /// </summary>
     private void InitializeServiceBusProcessor()
     {
-        var client = new ServiceBusClient(_configuration.ConnectionString);
+        _client = new ServiceBusClient(_configuration.ConnectionString);
 
 
-        _processor = client.CreateProcessor(_topicName, MessageExchangeSubscribersChannelName, new ServiceBusProcessorOptions
+        _processor = _client.CreateProcessor(_topicName, MessageExchangeSubscribersChannelName, new ServiceBusProcessorOptions
         {
             MaxConcurrentCalls = _configuration.MaxConcurrentCalls == 0 ? 1 : _configuration.MaxConcurrentCalls,
             AutoCompleteMessages = false,
@@ -144,6 +148,7 @@ internal class AsbTopicMessageSubscriber<TMessageBody> : IMessageSubscriber<TMes
                 _processor.ProcessMessageAsync -= MessageHandler;
                 _processor.ProcessErrorAsync   -= ExceptionHandler;
                 await _processor.DisposeAsync();
+                await _client.DisposeAsync();
             }
 
             
@@ -219,6 +224,11 @@ internal class AsbTopicMessageSubscriber<TMessageBody> : IMessageSubscriber<TMes
         if (ex is ServiceBusException sbException &&
             sbException.Reason == ServiceBusFailureReason.MessagingEntityNotFound)
         {
+            // One restart at a time: the same error reported again while it runs comes from the
+            // processor it replaces.
+            if (Interlocked.Exchange(ref _recovering, 1) == 1)
+                return;
+
             _errorLogger?.AddToSystemLog($"Subscription '{MessageExchangeSubscribersChannelName}' was deleted (likely due to AutoDeleteOnIdle). Scheduling restart...");
 
             // The restart runs detached because Close stops this same processor, and awaiting that
@@ -242,6 +252,10 @@ internal class AsbTopicMessageSubscriber<TMessageBody> : IMessageSubscriber<TMes
                 catch (Exception restartEx)
                 {
                     _errorLogger?.AddToErrorLog(restartEx, $"Failed to restart processor for subscription '{MessageExchangeSubscribersChannelName}'");
+                }
+                finally
+                {
+                    Interlocked.Exchange(ref _recovering, 0);
                 }
             });
 

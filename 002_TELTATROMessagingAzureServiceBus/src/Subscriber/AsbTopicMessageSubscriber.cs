@@ -21,7 +21,9 @@ namespace TELTATRO.Messaging.AzureServiceBus.Subscriber
         private readonly IServiceBusConfiguration _configuration;
         private readonly IErrorLogger _errorLogger;
         private Func<IIncomingMessage<TMessageBody>, Task> _handler;
+        private ServiceBusClient _client;
         private ServiceBusProcessor? _processor;
+        private int _recovering;
         private readonly string _topicName;
         public string SubscriptionName { get; }
         public string MessageExchangeSubscribersChannelName { get; } // AKA SubscriberName
@@ -101,11 +103,11 @@ namespace TELTATRO.Messaging.AzureServiceBus.Subscriber
 
         private void InitializeServiceBusProcessor()
         {
-            var client = new ServiceBusClient(_configuration.ConnectionString);
+            _client = new ServiceBusClient(_configuration.ConnectionString);
             // A configured 0 is read as 1 concurrent call, and an unset MaxAutoRenewDuration as 5
             // minutes. In ReceiveAndDelete mode the bus settles on receipt, so lock renewal and
             // completion do not apply.
-            _processor = client.CreateProcessor(_topicName, MessageExchangeSubscribersChannelName, new ServiceBusProcessorOptions
+            _processor = _client.CreateProcessor(_topicName, MessageExchangeSubscribersChannelName, new ServiceBusProcessorOptions
             {
                 // Default is 1 and that is probably what we want - this will execute messages sequentially.
                 // When using "PeekLock", if MaxConcurrentCalls > 1, that many messages are sent to this process.  We must then complete the message while the callback is still executing or else we can block
@@ -167,8 +169,9 @@ namespace TELTATRO.Messaging.AzureServiceBus.Subscriber
                     _processor.ProcessMessageAsync -= MessageHandler;
                     _processor.ProcessErrorAsync -= ExceptionHandler;
 
-                    // Dispose the processor
+                    // Dispose the processor, then the client that holds its connection
                     await _processor.DisposeAsync();
+                    await _client.DisposeAsync();
                 }
             }
             catch (Exception ex)
@@ -234,6 +237,12 @@ namespace TELTATRO.Messaging.AzureServiceBus.Subscriber
             // waiting for Close to stop the processor that raised it.
             if (exception is ServiceBusException sbEx && sbEx.Reason == ServiceBusFailureReason.MessagingEntityNotFound)
             {
+                // One recovery at a time: the same error reported again while it runs comes from
+                // the processor it replaces.
+                if (Interlocked.Exchange(ref _recovering, 1) == 1)
+                {
+                    return;
+                }
                 _errorLogger?.AddToSystemLog($"Subscription '{MessageExchangeSubscribersChannelName}' was deleted (likely due to AutoDeleteOnIdle). Scheduling restart...");
 
                 // Fire and forget recovery task
@@ -256,6 +265,10 @@ namespace TELTATRO.Messaging.AzureServiceBus.Subscriber
                     catch (Exception recoveryEx)
                     {
                         _errorLogger?.AddToErrorLog(recoveryEx, $"Failed to restart processor for subscription '{MessageExchangeSubscribersChannelName}'");
+                    }
+                    finally
+                    {
+                        Interlocked.Exchange(ref _recovering, 0);
                     }
                 });
             }

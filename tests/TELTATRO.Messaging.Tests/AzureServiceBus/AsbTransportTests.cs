@@ -1,6 +1,9 @@
 using System.Collections.Concurrent;
+using System.Text;
 using Azure.Messaging.ServiceBus;
 using Azure.Messaging.ServiceBus.Administration;
+using DocumentBuilder.Contracts;
+using Newtonsoft.Json;
 using TELTATRO.Messaging.AzureServiceBus;
 using TELTATRO.Messaging.AzureServiceBus.Configuration;
 using TELTATRO.Messaging.AzureServiceBus.Publisher;
@@ -11,6 +14,7 @@ using TELTATRO.Messaging.Core.ServiceBus;
 using TELTATRO.Messaging.Core.ServiceBus.Configuration;
 using TELTATRO.Messaging.Core.Workflow;
 using TELTATRO.Messaging.Core.Workflow.BuilderExtensions;
+using TELTATRO.Messaging.Core.Workflow.BuilderExtensions.Model.Parts;
 using TELTATRO.Messaging.Core.Workflow.Parameters;
 using TELTATRO.Messaging.Core.Workflow.Tasks;
 using TELTATRO.Messaging.Tests.Core;
@@ -65,6 +69,13 @@ public class AsbTransportTests
         await subscriber.StopProcessing(CancellationToken.None);
         await subscriber.Close();
         Assert.Null(await new AsbMessagePeeker<Saga>(configuration).PeekFirstMessageInQueue("documentbuilder-rs-inbox"));
+
+        var logger = new RecordingErrorLogger();
+        var stopped = new AsbPublisherFactory<Saga>(configuration, logger, lifetimeToken: new CancellationToken(true)).CreateMessagePublisher(KnownService.DocumentBuilder, true);
+        sagas[0].Tasks[0].WorkflowTask.Parameters["EmailServerPassword"] = "s3cret";
+        Assert.False((await stopped.EnqueueMessage(sagas[0])).WasSuccessful);
+        Assert.False((await stopped.EnqueueMessage(new List<Saga> { sagas[0] })).WasSuccessful);
+        Assert.DoesNotContain(logger.Entries, entry => entry.Contains("s3cret"));
     }
 
     [Theory]
@@ -124,6 +135,12 @@ public class AsbTransportTests
         Assert.Equal(sagas.Take(2).Select(s => s.InstanceID), (await peeker.PeekMessagesInQueue("waiting", 2)).Select(s => s.InstanceID));
         Assert.Equal(3, (await peeker.PeekMessagesInQueue("waiting", 10)).Count());
         Assert.Null(await peeker.PeekFirstMessageInQueue("empty"));
+
+        var otherType = JsonConvert.SerializeObject(SagaBuildingTests.NewBuilder().AddBuildDocumentAndSendEmailTask(BuildDocumentAndSendEmailTaskParameters.Create("ACME",
+                new DocumentParametersSource(), new EmailParametersSource { ToAddress = "a@b" })).Saga, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto })
+            .Replace("DocumentBuilder.Contracts.DocumentParametersSource, DocumentBuilder.Contracts", "System.Text.StringBuilder, System.Private.CoreLib");
+        await new ServiceBusClient(configuration.ConnectionString).CreateSender("other").SendMessageAsync(new ServiceBusMessage(Encoding.UTF8.GetBytes(otherType)));
+        await Assert.ThrowsAnyAsync<Exception>(() => peeker.PeekFirstMessageInQueue("other"));
     }
 
     [Fact]
