@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using TELTATRO.Common.Logging;
 using TELTATRO.Messaging.Core.ServiceBus;
 using TELTATRO.Messaging.Core.ServiceBus.Configuration;
@@ -9,9 +10,9 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Publisher;
 
 /// <summary>
 /// Creates queue and topic publishers that all share one connection provider, so publishers from
-/// the same factory draw on the same pooled connections.
+/// the same factory draw on the same pooled connections. Disposing the factory closes that connection.
 /// </summary>
-public class RabbitPublisherFactory<TMessageBody> : IServiceBusPublisherFactory<TMessageBody>
+public class RabbitPublisherFactory<TMessageBody> : IServiceBusPublisherFactory<TMessageBody>, IAsyncDisposable
         where TMessageBody : class
 {
     private readonly IRabbitServiceBusConfiguration _rabbitServiceBusConfiguration;
@@ -109,4 +110,6 @@ public class RabbitPublisherFactory<TMessageBody> : IServiceBusPublisherFactory<
         return new RabbitQueueMessagePublisher<TMessageBody>(_rabbitServiceBusConfiguration, forChannelName?.ToLower(),
             _errorLogger, _retryBudget, _connectionProvider, _lifetimeToken);
     }
+
+    public ValueTask DisposeAsync() => _connectionProvider.DisposeAsync();
 }

@@ -225,7 +225,7 @@ internal class RabbitQueueMessagePublisher<TMessageBody> : IMessagePublisher<TMe
             // Only cancellation of the linked token counts as a cancelled send, and it returns a
             // failed response instead of throwing. Any other OperationCanceledException goes to
             // the general catch.
-            return LogCancelledPublishAndReturnFailure(serializedMessageBody, ex);
+            return LogCancelledPublishAndReturnFailure(serializedMessageBody == null ? null : MessageBodyLogText.ForLog(serializedMessageBody), ex);
         }
         catch (Exception ex)
         {
@@ -268,6 +268,13 @@ internal class RabbitQueueMessagePublisher<TMessageBody> : IMessagePublisher<TMe
         DateTime? scheduledEnqueueTimeUtc,
         TypeNameHandling typeNameHandlingOnSerialization = TypeNameHandling.Auto)
     {
+        // RabbitMQ holds no message back for a later time, so the publish waits here until the
+        // scheduled time; a shutdown during the wait ends in the cancelled publish response.
+        var wait = scheduledEnqueueTimeUtc - DateTime.UtcNow;
+        if (wait > TimeSpan.Zero)
+        {
+            await Task.Delay(wait.Value, _lifetimeToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+        }
         return await EnqueueMessage(messageBody, _lifetimeToken, typeNameHandlingOnSerialization);
     }
 

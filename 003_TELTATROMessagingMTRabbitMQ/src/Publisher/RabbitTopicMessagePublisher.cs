@@ -172,7 +172,7 @@ internal class RabbitTopicMessagePublisher<TMessageBody> : IMessagePublisher<TMe
         {
             // Only cancellation of the linked token returns a failed response; any other
             // OperationCanceledException is logged and rethrown below.
-            return LogCancelledPublishAndReturnFailure(serializedMessageBody, ex);
+            return LogCancelledPublishAndReturnFailure(serializedMessageBody == null ? null : MessageBodyLogText.ForLog(serializedMessageBody), ex);
         }
         catch (Exception ex)
         {
@@ -214,6 +214,13 @@ internal class RabbitTopicMessagePublisher<TMessageBody> : IMessagePublisher<TMe
         DateTime? scheduledEnqueueTimeUtc,
         TypeNameHandling typeNameHandlingOnSerialization = TypeNameHandling.Auto)
     {
+        // RabbitMQ holds no message back for a later time, so the publish waits here until the
+        // scheduled time; a shutdown during the wait ends in the cancelled publish response.
+        var wait = scheduledEnqueueTimeUtc - DateTime.UtcNow;
+        if (wait > TimeSpan.Zero)
+        {
+            await Task.Delay(wait.Value, _lifetimeToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+        }
         return await EnqueueMessage(messageBody, _lifetimeToken, typeNameHandlingOnSerialization);
     }
 

@@ -66,6 +66,11 @@ public class RabbitTransportTests
         Assert.Equal("Billing", fromInbox.SagaName);
         Assert.IsType<WorkflowBlockingTask>(fromInbox.Tasks.Single().WorkflowTask);
         await Wait.Until(() => received[1].ContainsKey(sagas[1].InstanceID) && received[1].ContainsKey(sagas[2].InstanceID));
+
+        var scheduled = (Saga: NewSaga(), At: DateTime.UtcNow.AddMilliseconds(700));
+        await publishers.CreateMessagePublisher(orders).EnqueueMessage(scheduled.Saga, scheduled.At);
+        await Wait.Until(() => received[0].ContainsKey(scheduled.Saga.InstanceID));
+        Assert.True(DateTime.UtcNow >= scheduled.At);
         foreach (var subscriber in new[] { inbox, outbox }) await subscriber.Close();
     }
 
@@ -130,5 +135,11 @@ public class RabbitTransportTests
 
         await Assert.ThrowsAsync<BrokerUnreachableException>(() => publisher.EnqueueMessage(NewSaga()));
         Assert.Contains(logger.Entries, entry => entry.StartsWith("RabbitMQ publish failed (attempt 1/1)"));
+
+        var stopped = new RabbitPublisherFactory<Saga>(Configuration(), logger, lifetimeToken: new CancellationToken(true)).CreateMessagePublisher("nowhere");
+        var saga = NewSaga();
+        saga.Tasks[0].WorkflowTask.Parameters["EmailServerPassword"] = "s3cret";
+        Assert.False((await stopped.EnqueueMessage(saga)).WasSuccessful);
+        Assert.DoesNotContain(logger.Entries, entry => entry.Contains("s3cret"));
     }
 }
