@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using TELTATRO.Messaging.UI.Components.Model;
 using TELTATRO.Messaging.UI.Components.Validators;
 
@@ -10,10 +11,12 @@ public partial class EditJobConfiguration
     [Parameter] public JobConfigurationValidator Validator { get; set; }
     [Parameter] public EventCallback OnCancelled { get; set; }
     [Parameter] public EventCallback<RecurringJobConfiguration> OnSaved { get; set; }
+    [CascadingParameter] private EditContext EditContext { get; set; }
 
-    /// <summary>Hands the edited job on only while the validator finds nothing wrong with it.</summary>
+    /// <summary>Validates the whole form, then hands the edited job on only while the validator finds nothing wrong with it.</summary>
     private async Task Save()
     {
+        EditContext.Validate();
         if (Validator is { IsValid: true })
         {
             await OnSaved.InvokeAsync(Data);

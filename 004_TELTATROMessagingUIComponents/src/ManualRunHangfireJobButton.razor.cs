@@ -68,7 +68,11 @@ namespace TELTATRO.Messaging.UI.Components
             if (_httpContextAccessor.HttpContext == null) return;
             if (string.IsNullOrWhiteSpace(WorkflowName))
             {
-                throw new ArgumentNullException(nameof(WorkflowName));
+                // Handed to the renderer once, as a throw on the timer's thread would end the
+                // process; the renderer then ends the component, so the polling stops with it.
+                Timer.Stop();
+                await DispatchExceptionAsync(new ArgumentNullException(nameof(WorkflowName)));
+                return;
             }
             await UpdateButtonStatus();
         }
@@ -88,7 +92,8 @@ namespace TELTATRO.Messaging.UI.Components
                     {
                         // Only Succeeded and Failed re-enable the button; any other state, such as
                         // Enqueued or Processing, keeps it disabled.
-                        var jobData = Hangfire.JobStorage.Current.GetConnection().GetJobData(currentHangfireJobID).State;
+                        using var connection = Hangfire.JobStorage.Current.GetConnection();
+                        var jobData = connection.GetJobData(currentHangfireJobID).State;
                         switch (jobData)
                         {
                             case "Succeeded":

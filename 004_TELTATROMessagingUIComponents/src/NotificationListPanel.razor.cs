@@ -179,18 +179,21 @@ public class NotificationListPanel : ComponentBase, IAsyncDisposable
     /// <param name="notification">The notification to display or update in the panel list.</param>
     public async Task PrependNotification(UiNotification notification)
     {
-        // Matching by Uid means a task moving from InProgress to Success keeps its place in the
-        // list rather than moving to the top.
-        var indexOfExistingNotification = _notifications.FindIndex(q => q.Uid == notification.Uid);
+        // InvokeAsync runs the change and the re-render on the renderer's dispatcher, so callers on
+        // other threads, such as SignalR handlers, can call this method while the list renders.
+        await InvokeAsync(() =>
+        {
+            // Matching by Uid means a task moving from InProgress to Success keeps its place in the
+            // list rather than moving to the top.
+            var indexOfExistingNotification = _notifications.FindIndex(q => q.Uid == notification.Uid);
 
-        if (indexOfExistingNotification == -1)
-            _notifications.Insert(0, notification);
-        else
-            _notifications[indexOfExistingNotification] = notification;
+            if (indexOfExistingNotification == -1)
+                _notifications.Insert(0, notification);
+            else
+                _notifications[indexOfExistingNotification] = notification;
 
-        // InvokeAsync runs the re-render on the renderer's dispatcher, so callers on other
-        // threads, such as SignalR handlers, can call this method.
-        await InvokeAsync(StateHasChanged);
+            StateHasChanged();
+        });
     }
 
     /// <summary>

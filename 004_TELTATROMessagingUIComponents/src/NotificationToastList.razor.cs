@@ -176,9 +176,10 @@ public class NotificationToastList : ComponentBase, IAsyncDisposable
             }
             finally
             {
-                // Runs after both a timeout and a cancellation. This can remove a newer timer that
-                // was registered under the same Uid.
-                _notificationTimers.Remove(notification.Uid);
+                // Runs after both a timeout and a cancellation, and removes the entry only while it
+                // is still this timer, not a newer one registered under the same Uid.
+                if (_notificationTimers.GetValueOrDefault(notification.Uid) == timerCts)
+                    _notificationTimers.Remove(notification.Uid);
                 timerCts.Dispose();
             }
         }

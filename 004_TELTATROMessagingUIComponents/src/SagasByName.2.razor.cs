@@ -27,6 +27,7 @@ namespace TELTATRO.Messaging.UI.Components
         /// </summary>
         private Dictionary<Guid, Saga> RawSagas { get; set; }
         private Saga _selectedSaga = null;
+        private string _loadedSagaName;
 
         [Inject]
         ISagaRepository sagaRepository { get; set; }
@@ -180,14 +181,16 @@ namespace TELTATRO.Messaging.UI.Components
 
         /// <summary>
         /// Loading waits for the first render instead of initialization, so the repository is only
-        /// called once the component is live; the explicit StateHasChanged is what makes the loaded
-        /// rows appear.
+        /// called once the component is live, and runs again when the route gives another saga name;
+        /// the explicit StateHasChanged is what makes the loaded rows appear.
         /// </summary>
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
 
-            if (firstRender)
+            if (firstRender || FilterBySagaName != _loadedSagaName)
             {
+                _loadedSagaName = FilterBySagaName;
+                _selectedSaga = null;
                 var matchingSagas = await sagaRepository.GetBySagaName(TenantCode,FilterBySagaName);
                 RawSagas = matchingSagas.Select(s => s.Saga).ToDictionary(x => x.InstanceID, y => y);
                 // The null-conditional leaves the grid source null if the adapter returns null.

@@ -111,10 +111,12 @@ namespace TELTATRO.Messaging.UI.Components.Notifications
                             hasRecentNotifications = true;
 
                             // A toast is shown only while the panel is closed. Notifications not
-                            // aimed at this user or tenant are dropped entirely.
+                            // aimed at this user or tenant are dropped entirely. The toast's
+                            // auto-close wait is not awaited, so it holds up neither this render
+                            // nor the hub's next messages.
                             if (!notificationListPanel.IsOpened)
                             {
-                                await notificationToastList.PrependNotification(notification);
+                                _ = notificationToastList.PrependNotification(notification);
                             }
 
                             StateHasChanged();

@@ -17,6 +17,7 @@ internal class UiNotificationsCache
     private const string CacheKey = "b3-ui-notifications";
 
     private readonly IMemoryCache _cache;
+    private readonly object _lock = new();
 
     /// <param name="memoryCache">ASP.NET Core in-memory cache instance used to store the notification list.</param>
     public UiNotificationsCache(IMemoryCache memoryCache)
@@ -31,21 +32,24 @@ internal class UiNotificationsCache
     /// <param name="notification">Notification to cache.</param>
     public void CacheNotification(UiNotification notification)
     {
-        // This is a read-modify-write on a shared list with no lock, so two calls at the same
-        // moment can overwrite each other.
-        var cachedNotifications = GetCachedNotifications();
-        var indexOfExistingNotification = cachedNotifications.FindIndex(q => q.Uid == notification.Uid);
+        // The read-modify-write runs under a lock, on a copy, so two calls at the same moment keep
+        // both updates and a reader enumerating the stored list never sees it change.
+        lock (_lock)
+        {
+            var cachedNotifications = new List<UiNotification>(GetCachedNotifications());
+            var indexOfExistingNotification = cachedNotifications.FindIndex(q => q.Uid == notification.Uid);
 
-        // Updates keep the entry's original position, and new entries are appended, so the cached
-        // list stays in order of first arrival.
-        if (indexOfExistingNotification == -1)
-            cachedNotifications.Add(notification);
-        else
-            cachedNotifications[indexOfExistingNotification] = notification;
+            // Updates keep the entry's original position, and new entries are appended, so the cached
+            // list stays in order of first arrival.
+            if (indexOfExistingNotification == -1)
+                cachedNotifications.Add(notification);
+            else
+                cachedNotifications[indexOfExistingNotification] = notification;
 
-        // Writing the list back also resets the sliding expiry, so the history lives as long as
-        // notifications keep arriving.
-        CacheNotifications(cachedNotifications);
+            // Writing the list back also resets the sliding expiry, so the history lives as long as
+            // notifications keep arriving.
+            CacheNotifications(cachedNotifications);
+        }
     }
 
     /// <summary>
@@ -54,7 +58,7 @@ internal class UiNotificationsCache
     public List<UiNotification> GetCachedNotifications()
     {
         // Returns the same list object that is stored in the cache, not a copy, so callers that
-        // change it change the cached history.
+        // change it change the cached history until the next notification replaces it.
         var cachedNotifications = _cache.Get(CacheKey) as List<UiNotification>;
 
         // When nothing is cached this is a new, empty list that is not stored until

@@ -31,14 +31,9 @@ public class UiNotificationsSetup
                                          IErrorLogger errorLogger,
                                          string sessionRoutingIdentifier)
     {
-        // Builds a temporary provider only to resolve IMemoryCache now. The cache must already be
-        // registered before this call, or memoryCache is null.
-        var serviceProvider = services.BuildServiceProvider();
-        var memoryCache = serviceProvider.GetService<Microsoft.Extensions.Caching.Memory.IMemoryCache>();
-
-        // Registered as a singleton instance, so the hosted service and all components share one
-        // cache.
-        services.AddSingleton(new UiNotificationsCache(memoryCache));
+        // Registered as a singleton over the application's IMemoryCache, so the hosted service and all
+        // components share one cache.
+        services.AddSingleton(svc => new UiNotificationsCache(svc.GetService<Microsoft.Extensions.Caching.Memory.IMemoryCache>()));
         // The publisher factory is registered here but not used by the notification service in
         // this file.
         services.AddSingleton<IServiceBusPublisherFactory<Saga>>(new AsbPublisherFactory<Saga>(messagingServiceBusConfiguration, errorLogger));

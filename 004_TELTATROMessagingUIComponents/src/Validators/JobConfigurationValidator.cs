@@ -52,9 +52,9 @@ namespace TELTATRO.Messaging.UI.Components.Validators
                 if (!context.IsForAllTenant())
                 {
                     // "*" stands for every tenant; any other code must be in the catalog.
-                    // Trim lets stray spaces still match a catalog key. A null code reaches
-                    // ContainsKey as null, which a Dictionary rejects with an exception.
-                    var isValid = tenantCatalog.AllTenants.ContainsKey(context.TenantCode?.Trim());
+                    // Trim lets stray spaces still match a catalog key; a job stored without a
+                    // code is checked as an empty one.
+                    var isValid = tenantCatalog.AllTenants.ContainsKey(context.TenantCode?.Trim() ?? string.Empty);
                     if (!isValid)
                     {
                         var validationMessage = $"Invalid tenant code";
@@ -125,9 +125,9 @@ namespace TELTATRO.Messaging.UI.Components.Validators
         }
         private void ValidateRequested(object editContext, ValidationRequestedEventArgs validationEventArgs)
         {
-            // A whole-form validation request checks a field named "Field", which matches neither
-            // branch, so it adds no messages.
-            HandleValidation(CurrentEditContext.Field("Field"));
+            // A whole-form validation request checks both fields, also when neither was edited.
+            HandleValidation(CurrentEditContext.Field("TenantCode"));
+            HandleValidation(CurrentEditContext.Field("CronExpression"));
         }
     }
 }

@@ -53,6 +53,19 @@ public class HangfireJobTests : BunitContext
     }
 
     [Fact]
+    public async Task ATickWithoutAWorkflowNameIsReportedToTheRenderer()
+    {
+        Services.AddSingleton<IBackgroundJobClient>(new BackgroundJobClient(Storage));
+        Services.AddSingleton<IHttpContextAccessor>(new HttpContextAccessor { HttpContext = new DefaultHttpContext() });
+        var button = Render<ManualRunHangfireJobButton<RecordingJob>>(parameters => parameters.Add(p => p.WorkflowName, " "));
+        button.WaitForState(() => button.Instance.Timer != null);
+
+        button.Instance.Timer.Interval = 50;
+
+        Assert.IsType<ArgumentNullException>(await Renderer.UnhandledException.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public void WaitingAckJobClientSettlesAJobFromOutsideHangfire()
     {
         var client = new BackgroundJobClient(Storage);

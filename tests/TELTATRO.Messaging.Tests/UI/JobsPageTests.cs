@@ -63,6 +63,18 @@ public class JobsPageTests : BunitContext
         Assert.Contains("0 3 * * *", page.Find("#Configurations tbody").TextContent);
     }
 
+    [Fact]
+    public void SavingWithoutEditingValidatesTheWholeJob()
+    {
+        _host.Jobs[0].SagaConfiguration.TenantCode = "GONE";
+        var page = OpenEditor();
+
+        page.Find(".edit-job-dialog-content .btn-primary").Click();
+
+        Assert.Equal("Invalid tenant code", Messages(page));
+        Assert.Empty(_host.Registrations);
+    }
+
     [Theory]
     [InlineData("*", "0 1 * * *,0 2 * * *,0 3 * * *", "")]
     [InlineData("*", "0 1 * * *,0 2 * * *", "Either provide only one default expression, or 3 expressions (one per tenant) comma separated")]

@@ -78,4 +78,16 @@ public class SagaNotificationTests
             Assert.Contains("Not copied", shown.TextContent);
         }
     }
+
+    [Fact]
+    public async Task NotificationsArrivingTogetherFromOtherThreadsAreAllListed()
+    {
+        using var context = new BunitContext();
+        var panel = context.Render<NotificationListPanel>();
+
+        await Task.WhenAll(Enumerable.Range(0, 2000).Select(i => Task.Run(() =>
+            panel.Instance.PrependNotification(new UiNotification($"saga|{i}", "Billing", WorkflowTaskStatus.InProgress, null, $"Task {i}")))));
+
+        panel.WaitForAssertion(() => Assert.Equal(2000, panel.FindAll(".list-group-item").Count));
+    }
 }

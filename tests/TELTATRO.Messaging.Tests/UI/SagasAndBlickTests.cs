@@ -39,6 +39,11 @@ public class SagasAndBlickTests : BunitContext
         Assert.Contains("RunBlockingTask", details);
         Assert.Contains("CreateNotificationForNewWorkflowInstance", details);
         Assert.Contains(done.InstanceID.ToString(), page.Find(".card").TextContent);
+
+        page.Render(parameters => parameters.Add(p => p.SagaName, "Payroll"));
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll("tbody tr.e-row")));
+        Assert.Equal(("ACME", "Payroll"), repository.Asked);
+        Assert.Empty(page.FindAll(".card"));
     }
 
     [Fact]
