@@ -17,6 +17,8 @@ public class AsbIncomingMessage<TMessageBody>: IIncomingMessage<TMessageBody> wh
         internal readonly ServiceBusReceivedMessage Message;
 		internal readonly TMessageBody DeserializedBody;
         internal readonly List<string> Errors;	
+		// One binder per message type, so the types it resolves stay cached across messages.
+		private static readonly ExpectedTypesSerializationBinder Binder = new(typeof(TMessageBody));
 		
 		internal AsbIncomingMessage(ServiceBusReceivedMessage message)
 		{
@@ -31,7 +33,7 @@ public class AsbIncomingMessage<TMessageBody>: IIncomingMessage<TMessageBody> wh
 			DeserializedBody = JsonConvert.DeserializeObject<TMessageBody>(SerializedMessageBody, new JsonSerializerSettings()
 			{
 				TypeNameHandling = TypeNameHandling.Auto,
-				SerializationBinder = new ExpectedTypesSerializationBinder(typeof(TMessageBody)),
+				SerializationBinder = Binder,
                 Error = HandleDeserializationError
 			});
 			if (Errors.Any())

@@ -6,6 +6,9 @@ namespace TELTATRO.Messaging.Core.Serialization
 
     public class StackConverter<TStack, WorkflowTask> : JsonConverter<TStack> where TStack : Stack<WorkflowTask>, new()
     {
+        // Shared, so the types it resolves stay cached across reads.
+        private static readonly ExpectedTypesSerializationBinder Binder = new();
+
         public override void WriteJson(JsonWriter writer, TStack value, JsonSerializer serializer)
         {
             serializer.TypeNameHandling = TypeNameHandling.Objects;
@@ -22,7 +25,7 @@ namespace TELTATRO.Messaging.Core.Serialization
         public override TStack ReadJson(JsonReader reader, Type objectType, TStack existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
             serializer.TypeNameHandling = TypeNameHandling.Objects;
-            serializer.SerializationBinder = new ExpectedTypesSerializationBinder();
+            serializer.SerializationBinder = Binder;
 
             var array = serializer.Deserialize<List<WorkflowTask>>(reader);
             if (array == null)
