@@ -4,7 +4,7 @@ namespace TELTATRO.Messaging.Core.Serialization
     using System.Collections.Generic;
     using Newtonsoft.Json;
 
-    public class StackConverter<TStack, WorkflowTask> : JsonConverter<TStack> where TStack : Stack<WorkflowTask>, new()
+    public class StackConverter<TStack, TItem> : JsonConverter<TStack> where TStack : Stack<TItem>, new()
     {
         // Shared, so the types it resolves stay cached across reads.
         private static readonly ExpectedTypesSerializationBinder Binder = new();
@@ -16,8 +16,7 @@ namespace TELTATRO.Messaging.Core.Serialization
             writer.WriteStartArray();
             foreach (var task in value)
             {
-                var type = task.GetType();
-                serializer.Serialize(writer, task, type);
+                serializer.Serialize(writer, task, task.GetType());
             }
             writer.WriteEndArray();
         }
@@ -27,12 +26,12 @@ namespace TELTATRO.Messaging.Core.Serialization
             serializer.TypeNameHandling = TypeNameHandling.Objects;
             serializer.SerializationBinder = Binder;
 
-            var array = serializer.Deserialize<List<WorkflowTask>>(reader);
+            var array = serializer.Deserialize<List<TItem>>(reader);
             if (array == null)
                 return default;
 
-            var stack = objectType == typeof(Stack<WorkflowTask>)
-                ? (TStack)new Stack<WorkflowTask>(array.Count)
+            var stack = objectType == typeof(Stack<TItem>)
+                ? (TStack)new Stack<TItem>(array.Count)
                 : default;
 
             for (int i = array.Count - 1; i >= 0; i--)

@@ -16,9 +16,9 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderStrategies
 
         public bool IsDefaultTaskForService { get; }
 
-        public string DefaultCommandName => "RunBlockingTask";
+        public string DefaultCommandName => ETLServiceTasks.DefaultCommandName;
 
-        public string DefaultCompensatingCommandName => "RevertBlockingTask";
+        public string DefaultCompensatingCommandName => ETLServiceTasks.DefaultCompensatingCommandName;
 
         public void AddTask(SagaBuilder builder, SagaTaskConfiguration sagaTaskConfiguration)
         {

@@ -17,7 +17,7 @@ namespace TELTATRO.Messaging.Core.Workflow.BuilderStrategies
 
         public bool IsDefaultTaskForService { get; }
 
-        public string DefaultCommandName => "CreateNotificationForNewWorkflowInstance";
+        public string DefaultCommandName => UserNotificationServiceTasks.DefaultCommandName;
 
         public string DefaultCompensatingCommandName => null;
 

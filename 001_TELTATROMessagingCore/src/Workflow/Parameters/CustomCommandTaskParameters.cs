@@ -29,15 +29,13 @@ namespace TELTATRO.Messaging.Core.Workflow.Parameters
                 throw new ArgumentNullException(nameof(PublishToQueueName));
             }
 
-            var result = new CustomCommandTaskParameters
+            return new CustomCommandTaskParameters
             {
                 CommandName = commandName,
                 CompensatingCommandName = compensatingCommandName,
                 CommandParameters = commandParameters,
                 PublishToQueueName = publishToQueueName
             };
-
-            return result;
         }
 
         public static CustomCommandTaskParameters Create(

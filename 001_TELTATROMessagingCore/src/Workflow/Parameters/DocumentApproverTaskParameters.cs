@@ -25,7 +25,7 @@ namespace TELTATRO.Messaging.Core.Workflow.Parameters
                 commandName = "AssignVerificationCode";
             }
 
-            var result = new DocumentApproverTaskParameters
+            return new DocumentApproverTaskParameters
             {
                 CommandName = commandName,
                 CompensatingCommandName = compensatingCommandName,
@@ -34,8 +34,6 @@ namespace TELTATRO.Messaging.Core.Workflow.Parameters
                 POSTJsonContentBody = postJsonContentBody,
                 DocumentMimeType = documentMimeType
             };
-
-            return result;
         }
     }
 }

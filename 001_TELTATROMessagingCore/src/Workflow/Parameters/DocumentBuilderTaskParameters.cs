@@ -29,7 +29,7 @@ namespace TELTATRO.Messaging.Core.Workflow.Parameters
                 commandName = "BuildDocument";
             }
 
-            var result = new DocumentBuilderTaskParameters
+            return new DocumentBuilderTaskParameters
             {
                 CommandName = commandName,
                 CompensatingCommandName = compensatingCommandName,
@@ -40,8 +40,6 @@ namespace TELTATRO.Messaging.Core.Workflow.Parameters
                 MergeFieldValuesJson = mergeFieldValuesJson,
                 MergeType = mergeType
             };
-
-            return result;
         }
     }
 }

@@ -44,7 +44,7 @@ namespace TELTATRO.Messaging.Core.Workflow.Parameters
                 throw new ArgumentNullException(nameof(JobName));
             }
 
-            var result = new ETLTaskParameters
+            return new ETLTaskParameters
             {
                 JobName = jobName,
                 CompensatingJobName = compensatingJobName,
@@ -58,8 +58,6 @@ namespace TELTATRO.Messaging.Core.Workflow.Parameters
                 NotificationMessageOnSuccess = notificationMessageOnSuccess,
                 NotificationMessageOnFailure = notificationMessageOnFailure
             };
-
-            return result;
         }
 
         public static ETLTaskParameters Create(IDictionary<string, object> parameters)
