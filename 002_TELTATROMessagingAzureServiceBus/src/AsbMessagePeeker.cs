@@ -1,4 +1,3 @@
-using TELTATRO.Messaging.AzureServiceBus;
 using Azure.Messaging.ServiceBus;
 using TELTATRO.Messaging.Core.ServiceBus;
 using System;

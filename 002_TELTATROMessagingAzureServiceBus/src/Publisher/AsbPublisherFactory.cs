@@ -50,8 +50,8 @@ namespace TELTATRO.Messaging.AzureServiceBus.Publisher
                 case KnownService.AccountManagement:
                 case KnownService.MessageExchange:
                 case KnownService.EventGridMessageExchange:
-                    var mb = new KnownServiceTopicMessagingConfiguration(knownService, null);
-                    return new AsbTopicMessagePublisher<TMessageBody>(_serviceBusConfiguration, mb, _errorLogger, _retryBudget, _lifetimeToken);
+                    var topicMessagingConfiguration = new KnownServiceTopicMessagingConfiguration(knownService, null);
+                    return new AsbTopicMessagePublisher<TMessageBody>(_serviceBusConfiguration, topicMessagingConfiguration, _errorLogger, _retryBudget, _lifetimeToken);
                 default:
                     {
                         var queueMessagingConfiguration = new KnownServiceQueueMessagingConfiguration(knownService, useRoutingSlipWorkflows);
@@ -75,9 +75,9 @@ namespace TELTATRO.Messaging.AzureServiceBus.Publisher
             // publisher. A Topic type on any other class is rejected, since only the topic
             // configuration carries the topic name. All remaining configurations get a queue
             // publisher.
-            if (serviceMessagingConfiguration is TopicMessagingConfiguration tmc)
+            if (serviceMessagingConfiguration is TopicMessagingConfiguration topicConfiguration)
             {
-                return new AsbTopicMessagePublisher<TMessageBody>(_serviceBusConfiguration, tmc, _errorLogger, _retryBudget, _lifetimeToken);
+                return new AsbTopicMessagePublisher<TMessageBody>(_serviceBusConfiguration, topicConfiguration, _errorLogger, _retryBudget, _lifetimeToken);
             }
 
             if (serviceMessagingConfiguration.MessageExchangeType == MessageExchangeType.Topic)

@@ -35,7 +35,6 @@ namespace TELTATRO.Messaging.AzureServiceBus.ServiceBus
             RetryBudget = retryBudget ?? DefaultRetryBudget;
 
             _retryCount = ComputeRetryCount(RetryBudget);
-            var totalRetries = _retryCount;
 
             // Only transient ServiceBusException and TimeoutException are retried. Anything else,
             // or the last failure, surfaces to the caller. A count of 0 means a single attempt
@@ -49,7 +48,7 @@ namespace TELTATRO.Messaging.AzureServiceBus.ServiceBus
                     (exception, timeSpan, retryCount, context) =>
                     {
                         _errorLogger.AddToErrorLog(new SimpleFriendlyException(
-                            $"Azure ServiceBus publish failed (attempt {retryCount}/{totalRetries}). Retrying in {timeSpan.TotalSeconds:F1}s...",
+                            $"Azure ServiceBus publish failed (attempt {retryCount}/{_retryCount}). Retrying in {timeSpan.TotalSeconds:F1}s...",
                             exception.Message),
                             LogMetaData.Create("SYSTEM"));
                     });

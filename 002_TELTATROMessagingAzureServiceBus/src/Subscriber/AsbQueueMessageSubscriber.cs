@@ -94,18 +94,18 @@ internal class AsbQueueMessageSubscriber<TMessageBody>: IMessageSubscriber<TMess
 
 	private async Task MessageHandler(ProcessMessageEventArgs messageEventArgs)
 	{
-		var skipSM = messageEventArgs?.Message?.SequenceNumber;
-		if (!skipSM.HasValue)
+		var messageNumber = messageEventArgs?.Message?.SequenceNumber;
+		if (!messageNumber.HasValue)
 		{
 			throw new Exception("Could not determine sequence number");
 		}
-		var skipSequenceNumber = skipSM.Value;
-		if (_skip.Contains(skipSequenceNumber))
+		var sequenceNumber = messageNumber.Value;
+		if (_skip.Contains(sequenceNumber))
 		{
-			_errorLogger.AddToSystemLog($"Skipping message number {skipSequenceNumber}");
+			_errorLogger.AddToSystemLog($"Skipping message number {sequenceNumber}");
 			return;
 		}
-		_errorLogger.AddToSystemLog($"Received message number {skipSequenceNumber} for processing");
+		_errorLogger.AddToSystemLog($"Received message number {sequenceNumber} for processing");
 		var incomingMessage = new AsbIncomingMessage<TMessageBody>(messageEventArgs.Message);
 
 		try
@@ -118,7 +118,7 @@ internal class AsbQueueMessageSubscriber<TMessageBody>: IMessageSubscriber<TMess
 			if (_configuration.UsePeekAndLock)
 			{
                 await messageEventArgs.CompleteMessageAsync(messageEventArgs.Message);
-				_errorLogger.AddToSystemLog($"Completed message number {skipSequenceNumber}.  UsePeekAndLock=true");
+				_errorLogger.AddToSystemLog($"Completed message number {sequenceNumber}.  UsePeekAndLock=true");
 			}
 		}
 		catch (Exception ex)
@@ -134,10 +134,9 @@ internal class AsbQueueMessageSubscriber<TMessageBody>: IMessageSubscriber<TMess
 	private async Task ExceptionHandler(ProcessErrorEventArgs exceptionReceivedEventArgs)
 	{
 		await Task.Delay(1000);
-		var ex = exceptionReceivedEventArgs;
 		var sb = new StringBuilder().AppendLine($"AzureServiceBus Message handler encountered an exception {exceptionReceivedEventArgs.Exception}.")
-			.AppendLine($"- Entity Path: {ex.EntityPath}")
-			.AppendLine($"- Namespace: {ex.FullyQualifiedNamespace}");
+			.AppendLine($"- Entity Path: {exceptionReceivedEventArgs.EntityPath}")
+			.AppendLine($"- Namespace: {exceptionReceivedEventArgs.FullyQualifiedNamespace}");
 		var message = sb.ToString();
 		_errorLogger?.AddToErrorLog(new Exception(message));
 		throw new Exception(message, exceptionReceivedEventArgs.Exception);

@@ -46,9 +46,9 @@ public class AsbSubscriberFactory<TMessageBody>: IServiceBusSubscriberFactory<TM
     {
 	    if (serviceMessagingConfiguration.MessageExchangeType == MessageExchangeType.Topic)
 	    {
-		    if (serviceMessagingConfiguration is TopicMessagingConfiguration topicMessageSender)
+		    if (serviceMessagingConfiguration is TopicMessagingConfiguration topicMessagingConfiguration)
 		    {
-			    return new AsbTopicMessageSubscriber<TMessageBody>(_serviceBusConfiguration, topicMessageSender, _errorLogger);
+			    return new AsbTopicMessageSubscriber<TMessageBody>(_serviceBusConfiguration, topicMessagingConfiguration, _errorLogger);
 		    }
 		    throw new ArgumentException($"ServiceMessagingConfiguration is the wrong type for MessageExchangeType = Topic.  Its type is '{serviceMessagingConfiguration.GetType().Name}'");
 		}

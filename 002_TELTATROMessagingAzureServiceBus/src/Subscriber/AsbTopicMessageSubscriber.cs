@@ -40,18 +40,18 @@ namespace TELTATRO.Messaging.AzureServiceBus.Subscriber
         /// </summary>
         private static object _lockObject = new object();
 
-        internal AsbTopicMessageSubscriber(IServiceBusConfiguration configuration, TopicMessagingConfiguration knownServiceMessagingConfiguration, IErrorLogger errorLogger)
+        internal AsbTopicMessageSubscriber(IServiceBusConfiguration configuration, TopicMessagingConfiguration topicMessagingConfiguration, IErrorLogger errorLogger)
         {
-            if (string.IsNullOrEmpty(knownServiceMessagingConfiguration.TopicName))
+            if (string.IsNullOrEmpty(topicMessagingConfiguration.TopicName))
             {
-                throw new ArgumentException("Topic based routing requires TopicName / SessionRoutingIdentifier in order to route back to subscribers", nameof(knownServiceMessagingConfiguration.TopicName));
+                throw new ArgumentException("Topic based routing requires TopicName / SessionRoutingIdentifier in order to route back to subscribers", nameof(topicMessagingConfiguration.TopicName));
             }
 
             _configuration = configuration;
             _errorLogger = errorLogger;
-            _topicName = knownServiceMessagingConfiguration.TopicName;
-            SubscriptionName = knownServiceMessagingConfiguration.MessageExchangeSubscribersChannelName;
-            MessageExchangeSubscribersChannelName = knownServiceMessagingConfiguration.MessageExchangeSubscribersChannelName;
+            _topicName = topicMessagingConfiguration.TopicName;
+            SubscriptionName = topicMessagingConfiguration.MessageExchangeSubscribersChannelName;
+            MessageExchangeSubscribersChannelName = topicMessagingConfiguration.MessageExchangeSubscribersChannelName;
 
             // Blocks the constructor on management calls, so the subscription exists before
             // RegisterHandler builds a processor for it.
@@ -230,7 +230,6 @@ namespace TELTATRO.Messaging.AzureServiceBus.Subscriber
         private async Task ExceptionHandler(ProcessErrorEventArgs exceptionReceivedEventArgs)
         {
             var exception = exceptionReceivedEventArgs.Exception;
-            var context = exceptionReceivedEventArgs;
 
             // MessagingEntityNotFound means the subscription is gone, typically removed by
             // AutoDeleteOnIdle. Recovery runs on a separate task so this callback returns without
@@ -279,8 +278,8 @@ namespace TELTATRO.Messaging.AzureServiceBus.Subscriber
                 await Task.Delay(1000);
                 var sb = new StringBuilder();
                 sb.AppendLine($"AzureServiceBus Message handler encountered an exception {exception}");
-                sb.AppendLine($"- Entity Path: {context.EntityPath}");
-                sb.AppendLine($"- Namespace: {context.FullyQualifiedNamespace}");
+                sb.AppendLine($"- Entity Path: {exceptionReceivedEventArgs.EntityPath}");
+                sb.AppendLine($"- Namespace: {exceptionReceivedEventArgs.FullyQualifiedNamespace}");
 
                 string error = sb.ToString();
                 _errorLogger?.AddToErrorLog(new Exception(error));
