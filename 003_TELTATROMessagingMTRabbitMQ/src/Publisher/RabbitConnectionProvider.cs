@@ -7,7 +7,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Publisher
 {
     /// <summary>
     /// <para>
-    ///     v1.1 4.0-WAVE: owns the SHARED RabbitMQ client connection for the publisher.
+    ///     Owns the SHARED RabbitMQ client connection for the publisher.
     ///     Creating a connection is a REAL dial, so creating one per publish attempt was
     ///     non-scalable; sharing is required.
     /// </para>

@@ -65,9 +65,9 @@ public class RabbitPublisherFactory<TMessageBody> : IServiceBusPublisherFactory<
             throw new NotImplementedException();
         }
 
-        var s = new KnownServiceQueueMessagingConfiguration(knownService, useRoutingSlipWorkflows);
+        var queueMessagingConfiguration = new KnownServiceQueueMessagingConfiguration(knownService, useRoutingSlipWorkflows);
 
-        return new RabbitQueueMessagePublisher<TMessageBody>(_rabbitServiceBusConfiguration, s, _errorLogger,
+        return new RabbitQueueMessagePublisher<TMessageBody>(_rabbitServiceBusConfiguration, queueMessagingConfiguration, _errorLogger,
             _retryBudget, _connectionProvider, _lifetimeToken);
     }
 

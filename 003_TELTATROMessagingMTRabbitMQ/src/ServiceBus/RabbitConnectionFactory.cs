@@ -7,16 +7,16 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
 {
     /// <summary>
     /// <para>
-    ///     MTR-2: the ConnectionFactory settings that let the library SELF-HEAL a severed client
+    ///     The ConnectionFactory settings that let the library SELF-HEAL a severed client
     ///     connection instead of partitioning permanently.
     /// </para>
     ///
     /// <para>
-    ///     BVT-3 cut the connection to the BROKER (source-side flood/size/stop) for 90s.  The OLD
+    ///     A test cut the connection to the BROKER (source-side flood/size/stop) for 90s.  The OLD
     ///     heartbeat-less connection partitioned and -- because AutomaticRecoveryEnabled was TRUE for the
     ///     publishers -- those zombie TCP connections reconnected LATER from 8 of 9 services, showing up
     ///     HOURS later as massive reconnection traffic in Azure even though 5 of those 9 services never
-    ///     published.  The pre-BVT-3 clean baseline (run 17237526105, services 1/2/7/8) reconnected
+    ///     published.  The clean baseline before that test reconnected
     ///     nothing over a FULL 90-minute post-load window.
     /// </para>
     ///
@@ -58,8 +58,8 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
         }
 
         /// <summary>
-        /// Subscriber side (the full 4.0-wave settings: wrong-vhost fix + external (guest across a
-        /// real broker is denied by default) from v1.1), plus (v1.2 CSU3618.1 (MTR-2)):
+        /// Subscriber side (the right virtual host and the configured credentials, as guest across a
+        /// real broker is denied by default), plus:
         /// AutomaticRecoveryEnabled=false (consumer-creation recovery loop + watchdog own
         /// recreation), heartbeat=20s (TCP-dead detection so the recovery loop wakes reliably
         /// after a partition), connect timeout.
@@ -96,7 +96,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
         private static readonly TimeSpan SubscriberConnectionTimeout = TimeSpan.FromSeconds(30);
 
         /// <summary>
-        /// v1.2 (consumer-POD level self-heal): short on the PUBLISHER path - a dead
+        /// Short on the PUBLISHER path - a dead
         /// broker must FAIL a publish fast so retry/abort/backoff policy decides,
         /// not stall the caller for 30s per attempt.
         /// A live broker connects in ~10-70ms, so 5s loses nothing.

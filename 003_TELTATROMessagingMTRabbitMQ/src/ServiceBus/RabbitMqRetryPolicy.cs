@@ -11,7 +11,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
 {
     /// <summary>
     /// <para>
-    ///     v1.0 CSU1787.1 Item 2: an IMessageBusRetryPolicy implementation using Polly retry with 
+    ///     An IMessageBusRetryPolicy implementation using Polly retry with 
     ///     exponential backoff + random jitter
     /// </para>
     /// 
@@ -82,8 +82,6 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
             RetryBudget = retryBudget ?? DefaultRetryBudget;
             _retryCount = ComputeRetryCount(RetryBudget);
 
-            int totalRetries = _retryCount;
-
             // Only these exception types are retried; anything else propagates from the first
             // attempt. Retry n waits min(2^n, 240)s plus 0 to 999 ms of jitter, e.g. retry 3 waits
             // 8.0 to 9.0s; the jitter keeps many publishers from retrying in lockstep. With zero
@@ -103,7 +101,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
                                     (exception, timeSpan, retryCount, context) =>
                                             _errorLogger.AddToErrorLog(
                                                     new SimpleFriendlyException(
-                                                            $"RabbitMQ publish failed (attempt {retryCount}/{totalRetries}). " +
+                                                            $"RabbitMQ publish failed (attempt {retryCount}/{_retryCount}). " +
                                                                     $"Retrying in {timeSpan.TotalSeconds:F1}s...",
                                                             exception.Message),
                                                     LogMetaData.Create("SYSTEM")));
@@ -114,7 +112,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
 
         /// <inheritdoc />
         /// <remarks>
-        ///     v1.1 4.0-wave (consumer-endpoint reliability): forwards the token into Polly.  The token is
+        ///     Forwards the token into Polly.  The token is
         ///     asserted at EVERY attempt (throws if cancelled) and posted to Polly so it checks between
         ///     BACKOFF WAITS too - worst-case cancellation latency = one attempt duration (the sleep is
         ///     token-aware).  The token-less overload above remains the no-token path for services not

@@ -9,7 +9,7 @@ using RabbitMQ.Client;
 namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
 {
     /// <summary>
-    /// v1.1 INFRASTRUCTURE-as-code interim declaration (everything still declares here).
+    /// INFRASTRUCTURE-as-code interim declaration (everything still declares here).
     /// Centralises exchange/queue topology declaration for RabbitMQ: a queue may not have been created
     /// in the current virtual-host, so this checks if the queue needs to be declared before sending
     /// messages to it (to trap bugs where a queue is missing on the broker when a message arrives to be
@@ -72,7 +72,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
 
         /// <summary>
         /// <para>
-        ///     v1.1 wrong-vhost headline fix: the AMQP virtual-host NAME is the VirtualHost with its
+        ///     The AMQP virtual-host NAME is the VirtualHost with its
         ///     leading '/' removed ('fcm' for RabbitVirtualHost='/fcm'); an empty or root value =
         ///     '/' (the server's root vhost).  Publisher ConnectionFactory.VirtualHost expects exactly
         ///     this de-slashed name.
@@ -91,8 +91,8 @@ namespace TELTATRO.Messaging.MTRabbitMQ.ServiceBus
 
             // Trims, then strips every leading '/': ' /fcm ' and '//fcm' both give 'fcm', while
             // '/' alone trims to empty and falls back to root. A trailing '/' is kept.
-            string com = virtualHost.Trim().TrimStart('/');
-            return com.Length == 0 ? RootVirtualHost : com;
+            string virtualHostName = virtualHost.Trim().TrimStart('/');
+            return virtualHostName.Length == 0 ? RootVirtualHost : virtualHostName;
         }
 
         /// <summary>The DEAD-LETTER exchange of a logical CHANNEL (= queue name): '{channel}.dlx'.</summary>

@@ -433,7 +433,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
         private Task ConsumingLost( Object channelOrConnection, String reason )
         {
             // Reports while stopping, repeated ones, and ones from an old channel or connection are ignored.
-            if ( _stopping.IsCancellationRequested || _consumerLost || ( channelOrConnection != (Object)_channel && channelOrConnection != (Object)_connection ) )
+            if ( _stopping.IsCancellationRequested || _consumerLost || ( channelOrConnection != _channel && channelOrConnection != _connection ) )
             {
                 return Task.CompletedTask;
             }

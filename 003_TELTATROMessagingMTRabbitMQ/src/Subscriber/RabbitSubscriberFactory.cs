@@ -59,7 +59,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
 
 
         /// <summary>
-        /// v1.1 two-flavour exchange routing.  A TOPIC MessagingConfiguration routes to a
+        /// Two-flavour exchange routing.  A TOPIC MessagingConfiguration routes to a
         /// RabbitTopicMessageSubscriber (durable "named pub/sub" subscription queue bound to the topic);
         /// anything else keeps the classic DEFAULT exchange path (RabbitQueueMessageSubscriber, unchanged).
         /// </summary>

@@ -4,8 +4,8 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
 {
     /// <summary>
     /// <para>
-    ///     MTR-2: a snapshot of one RabbitMQ subscriber's consume-loop health, for surfacing as a
-    ///     microservice health / readiness check and for the MTR-6 baseline observability signals.
+    ///     A snapshot of one RabbitMQ subscriber's consume-loop health, for surfacing as a
+    ///     microservice health / readiness check and for baseline observability signals.
     /// </para>
     ///
     /// <para>
@@ -30,7 +30,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
         public bool IsConsuming { get; init; }
 
         /// <summary>
-        /// If not consuming: how long it has been non-consuming (the MTR-2 watchdog's trigger signal).
+        /// If not consuming: how long it has been non-consuming (the liveness watchdog's trigger signal).
         /// Null while consuming.  This is the key indicator that alerts in the wider
         /// microservice platform should be raised when no messages are consumed from the Queue.
         /// </summary>
@@ -46,7 +46,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
         /// </summary>
         public DateTime? HandlerRunningSinceUtc { get; init; }
 
-        /// <summary>When consumption was last (re)established by the recovery loop or the MTR-2 liveness watchdog; null if never.</summary>
+        /// <summary>When consumption was last (re)established by the recovery loop or the liveness watchdog; null if never.</summary>
         public DateTime? LastRecoveredUtc { get; init; }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
         public bool IsHealthy(TimeSpan allowedTimeNotConsuming)
         {
             //  A consumer that stopped consuming and never re-established it has gone deaf
-            //  with no in-process path to recover - but the MTR-2 watchdog gives it a chance before we become unhealthy
+            //  with no in-process path to recover - but the liveness watchdog gives it a chance before we become unhealthy
             return IsConsuming
                 ? true
                 : NotConsumingSinceUtc is not null &&

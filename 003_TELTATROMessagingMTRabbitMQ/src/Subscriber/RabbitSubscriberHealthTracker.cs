@@ -4,7 +4,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
 {
     /// <summary>
     /// <para>
-    ///     MTR-2: thread-safe mutable state behind <see cref="RabbitSubscriberHealth"/>. Lives on the
+    ///     Thread-safe mutable state behind <see cref="RabbitSubscriberHealth"/>. Lives on the
     ///     subscriber (spanning its recovery generations) rather than on a single consumer, so a
     ///     consumer replacement after an unhealthy-broker blip keeps its history and so consumer
     ///     exceptions can be surfaced.

@@ -6,11 +6,11 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
 {
     /// <summary>
     /// <para>
-    ///     v1.1 4.0-WAVE: the connection / topology settings a RabbitMQ SUBSCRIBER needs, projected from
+    ///     The connection / topology settings a RabbitMQ SUBSCRIBER needs, projected from
     ///     the global <see cref="IRabbitServiceBusConfiguration"/> and the per-channel
     ///     <see cref="RabbitServiceBusConfiguration"/> (VirtualHost + QueueType are consumer/topology
-    ///     concerns; the publishers still take the raw config until the 4.0 cut).  Carrying them HERE
-    ///     fixes the v1.0 behaviours the review found: a subscriber connecting OUTSIDE its virtual host
+    ///     concerns; the publishers still take the raw config).  Carrying them HERE
+    ///     fixes two behaviours: a subscriber connecting OUTSIDE its virtual host
     ///     (durable data written to / under the wrong queue while the declarations said otherwise), and
     ///     no high-availability requirement hint for subscriber-created queues.
     /// </para>
@@ -24,7 +24,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
         /// </summary>
         internal required string HostName { get; init; }
 
-        /// <summary>v1.1 scope-escape: was hardcoded guest/guest (denied by default on a real, non-loopback broker).</summary>
+        /// <summary>Not hardcoded to guest/guest (denied by default on a real, non-loopback broker).</summary>
         internal string? UserName { get; init; }
 
         /// <summary>
@@ -55,10 +55,10 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
         /// <summary>'direct' (default) or 'fanout'.</summary>
         internal string ExchangeType { get; init; } = "direct";
 
-        /// <summary>TTR-18: per-receiver prefetch (in-flight bound); default 1.</summary>
+        /// <summary>Per-receiver prefetch (in-flight bound); default 1.</summary>
         internal ushort PrefetchCount { get; init; } = 1;
 
-        /// <summary>TTR-18: delay before a non-delivered message is re-queued (a delay, NOT the redelivered flag).</summary>
+        /// <summary>Delay before a non-delivered message is re-queued (a delay, NOT the redelivered flag).</summary>
         internal TimeSpan NackDelay { get; init; } = TimeSpan.FromSeconds(15);
 
         /// <summary>Deliveries (initial + redeliveries) before a message is deadlettered; default 5.</summary>
@@ -66,7 +66,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
 
         /// <summary>
         /// <para>
-        ///     v1.2 (consumer-endpoint reliability): liveness-watchdog poll interval.  A
+        ///     Liveness-watchdog poll interval.  A
         ///     dedicated subscriber task re-verifies the BROKER-SIDE consumer binding
         ///     (queue still exists, consumer count >= 1) at this interval, independent of the
         ///     event-driven recreation path and of the application handler (so a wedged handler
@@ -77,14 +77,13 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
         internal TimeSpan WatchdogInterval { get; init; } = TimeSpan.FromSeconds(30);
 
         /// <summary>
-        /// v1.2: hard budget on each passive broker probe (queue/consumer-count check), so a
+        /// Hard budget on each passive broker probe (queue/consumer-count check), so a
         /// stalled broker cannot block the watchdog loop or delay the recovery/shutdown path.
         /// </summary>
         internal TimeSpan WatchdogConfirmTimeout { get; init; } = TimeSpan.FromSeconds(15);
         
         /// <summary>
-        /// v1.2 (consumer-POD level endpoint self-heal; MAEERROR Observations 31/32):
-        /// upper bound on the watchdog's recreate-backoff (it doubles from 1s per
+        /// Upper bound on the watchdog's recreate-backoff (it doubles from 1s per
         /// consecutive recreate attempt up to this cap).  Ensures the consumer keeps
         /// PROBING for broker recovery at least this often during a long outage, so it
         /// heals itself within ~one probe of the broker coming back.

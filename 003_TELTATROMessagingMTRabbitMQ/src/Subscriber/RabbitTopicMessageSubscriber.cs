@@ -11,7 +11,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
 {
     /// <summary>
     /// <para>
-    ///     v1.1 two-flavour exchange routing: receives from a TOPIC exchange (vs. the classic
+    ///     Two-flavour exchange routing: receives from a TOPIC exchange (vs. the classic
     ///     DEFAULT exchange used by <see cref="RabbitQueueMessageSubscriber{TMessage}"/>).
     /// </para>
     ///
@@ -60,7 +60,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
 
         /// <inheritdoc />
         /// <remarks>
-        ///     MTR-2: live once <see cref="StartProcessing"/> has run; a non-running (not yet started, or
+        ///     Live once <see cref="StartProcessing"/> has run; a non-running (not yet started, or
         ///     stopped) subscriber reports a non-consuming snapshot.
         /// </remarks>
         public RabbitSubscriberHealth Health => _bus?.Health ?? new RabbitSubscriberHealth
@@ -148,7 +148,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
         {
             if (_handler != null)
             {
-                throw new Exception(("Cannot register another handler."));
+                throw new Exception("Cannot register another handler.");
             }
 
             if (_rabbitServiceBusConfiguration == null)
@@ -214,7 +214,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
             await _bus.Start();
         }
 
-        /// <summary>Legacy v1.1 shutdown alias for <see cref="StopProcessing"/> (unset graceful-shutdown budget).</summary>
+        /// <summary>Legacy shutdown alias for <see cref="StopProcessing"/> (unset graceful-shutdown budget).</summary>
         public Task Close() => StopProcessing(CancellationToken.None);
 
         /// <summary>
@@ -231,7 +231,7 @@ namespace TELTATRO.Messaging.MTRabbitMQ.Subscriber
 
         /// <summary>
         /// <para>
-        ///     v1.1: convert an incoming message SourceContext (the publisher's RoutingKeyForTopic, e.g.
+        ///     Convert an incoming message SourceContext (the publisher's RoutingKeyForTopic, e.g.
         ///     'dataservice.typevalue') into a binding filter for context-global subscribers:
         ///     lowercased, '.'-escaped so e.g. '123.HireDate' binds as a literal '123-hiredate', then a
         ///     trailing '.#' so any deeper '.'-separated keys match too.  A null / empty source context
