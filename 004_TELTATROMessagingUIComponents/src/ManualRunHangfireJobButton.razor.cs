@@ -31,7 +31,6 @@ namespace TELTATRO.Messaging.UI.Components
         private bool IsConfirmationYesDisabled => AnswerText != ConfirmationAnswerText;
         private string AnswerText { get; set; }
         private string AnswerTextPlaceholder => "Type '" + ConfirmationAnswerText + "' here";
-        System.Timers.Timer _timer;
 
         public ManualRunHangfireJobButton()
         {
@@ -93,8 +92,8 @@ namespace TELTATRO.Messaging.UI.Components
                         // Only Succeeded and Failed re-enable the button; any other state, such as
                         // Enqueued or Processing, keeps it disabled.
                         using var connection = Hangfire.JobStorage.Current.GetConnection();
-                        var jobData = connection.GetJobData(currentHangfireJobID).State;
-                        switch (jobData)
+                        var jobState = connection.GetJobData(currentHangfireJobID).State;
+                        switch (jobState)
                         {
                             case "Succeeded":
                                 IsDisabled = false;
@@ -110,7 +109,7 @@ namespace TELTATRO.Messaging.UI.Components
                     CurrentButtonText = IsDisabled ? "In Progress.." : ButtonTextWhenEnabled;
                     StateHasChanged();
                 }
-                catch (Exception e) { }
+                catch (Exception) { }
             });
         }
 
@@ -138,17 +137,13 @@ namespace TELTATRO.Messaging.UI.Components
             StateHasChanged();
             // Example: tenant " ACME " and workflow "Sync" give "ACME:Sync"; a null tenant gives
             // ":Sync".
-            var tenantJobID = (TenantCode?.Trim()) + ":" + WorkflowName;
+            var tenantJobID = TenantCode?.Trim() + ":" + WorkflowName;
             // The returned ID is kept so later ticks can look up this job's state.
             currentHangfireJobID = _backgroundJobClient.Create<TJob>(x => x.Execute(WorkflowName, TenantCode, tenantJobID, null, null, null), new EnqueuedState());
             Timer.Start();
         }
 
-        public System.Timers.Timer Timer
-        {
-            get => _timer;
-            set => _timer = value;
-        }
+        public System.Timers.Timer Timer { get; set; }
 
         private async Task ConfirmationYes(object e)
         {

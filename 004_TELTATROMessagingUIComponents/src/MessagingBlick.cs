@@ -54,9 +54,9 @@ public sealed class MessagingBlick : IBlick
 
     public void ConfigureServices(IServiceCollection services)
     {
-        // Binds the "MessagingBlick" configuration section, matching the class name.
+        // Binds the "MessagingBlick" configuration section.
         services.AddOptions<MessagingBlickConfiguration>()
-            .BindConfiguration($"{nameof(MessagingBlick)}");
+            .BindConfiguration(MessagingBlickConfiguration.SectionName);
 
         services.AddSyncfusionBlazor();
         

@@ -228,14 +228,14 @@ public class NotificationListPanel : ComponentBase, IAsyncDisposable
     {
         // A 10,000 ms period: the first tick is 10 seconds after start, then one every 10 seconds.
         var period = 10000;
-        TimerCallback tm = _ =>
+        TimerCallback refresh = _ =>
         {
             // The timer fires on a thread-pool thread, so the re-render is sent through
             // InvokeAsync.
             InvokeAsync(StateHasChanged);
         };
 
-        _timer = new Timer(tm, null, period, period);
+        _timer = new Timer(refresh, null, period, period);
     }
 
     /// <summary>

@@ -125,7 +125,7 @@ public class NotificationToastList : ComponentBase, IAsyncDisposable
     /// <param name="notification">The notification to display or update in the toast stack.</param>
     public async Task PrependNotification(UiNotification notification)
     {
-        // 1. Cancel existing timer for this notification
+        // Cancel existing timer for this notification
         if (_notificationTimers.TryGetValue(notification.Uid, out var existingTimer))
         {
             existingTimer.Cancel();
@@ -147,7 +147,7 @@ public class NotificationToastList : ComponentBase, IAsyncDisposable
         // visible.
         await InvokeAsync(StateHasChanged);
 
-        // 2. Start a new timer if the status is final
+        // Start a new timer if the status is final
         if (notification.TaskStatus is WorkflowTaskStatus.Success or WorkflowTaskStatus.Failure)
         {
             var timerCts = new CancellationTokenSource();
@@ -188,20 +188,20 @@ public class NotificationToastList : ComponentBase, IAsyncDisposable
     /// <summary>
     /// Removes a specific notification from the visible list and cancels its auto-dismiss timer if one is running.
     /// </summary>
-    /// <param name="n">The notification to remove from the toast stack.</param>
-    private void CloseToast(UiNotification n)
+    /// <param name="notification">The notification to remove from the toast stack.</param>
+    private void CloseToast(UiNotification notification)
     {
         // Stop timer if notification is closed manually
-        if (_notificationTimers.TryGetValue(n.Uid, out var timerCts))
+        if (_notificationTimers.TryGetValue(notification.Uid, out var timerCts))
         {
             // Cancelling lets the pending delay end early. The finally block in
             // PrependNotification then disposes the source.
             timerCts.Cancel();
-            _notificationTimers.Remove(n.Uid);
+            _notificationTimers.Remove(notification.Uid);
         }
 
         // After DisposeAsync, _notifications is null, and the null-conditional skips the remove.
-        _notifications?.Remove(n);
+        _notifications?.Remove(notification);
     }
 
     /// <summary>

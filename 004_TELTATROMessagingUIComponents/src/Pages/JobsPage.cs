@@ -10,10 +10,10 @@ namespace TELTATRO.Messaging.UI.Components.Pages
     [Route("/messaging/jobs")]
     public class JobsPage : ComponentBase
     {
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
         {
-            __builder.OpenComponent(0, typeof(HangfireJobConfigurations));
-            __builder.CloseComponent();
+            builder.OpenComponent(0, typeof(HangfireJobConfigurations));
+            builder.CloseComponent();
         }
     }
 }

@@ -19,14 +19,14 @@ namespace TELTATRO.Messaging.UI.Components.Pages
         [Inject]
         private IOptions<MessagingBlickConfiguration> Options { get; set; }
 
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
         {
-            __builder.OpenComponent(0, typeof(SagasByName));
-            __builder.AddAttribute(1, "FilterBySagaName", SagaName);
+            builder.OpenComponent(0, typeof(SagasByName));
+            builder.AddAttribute(1, "FilterBySagaName", SagaName);
             // The tenant comes from configuration, not from the route, so the URL cannot change
             // it.
-            __builder.AddAttribute(2, "TenantCode", Options.Value.TenantCode);
-            __builder.CloseComponent();
+            builder.AddAttribute(2, "TenantCode", Options.Value.TenantCode);
+            builder.CloseComponent();
         }
     }
 }

@@ -42,22 +42,22 @@ namespace TELTATRO.Messaging.UI.Components.Validators
 
         protected void HandleValidation(FieldIdentifier identifier)
         {
-            var context = Context.Data as RecurringJobConfiguration;
+            var job = Context.Data as RecurringJobConfiguration;
 
             // Only TenantCode and CronExpression are checked; any other field name is ignored.
             if (identifier.FieldName.Equals("TenantCode")) 
             {
                 _messageStore.Clear(identifier);
 
-                if (!context.IsForAllTenant())
+                if (!job.IsForAllTenant())
                 {
                     // "*" stands for every tenant; any other code must be in the catalog.
                     // Trim lets stray spaces still match a catalog key; a job stored without a
                     // code is checked as an empty one.
-                    var isValid = tenantCatalog.AllTenants.ContainsKey(context.TenantCode?.Trim() ?? string.Empty);
+                    var isValid = tenantCatalog.AllTenants.ContainsKey(job.TenantCode?.Trim() ?? string.Empty);
                     if (!isValid)
                     {
-                        var validationMessage = $"Invalid tenant code";
+                        var validationMessage = "Invalid tenant code";
 
                         _messageStore.Add(identifier, validationMessage);
                         Context.ShowValidationMessage.Invoke(identifier.FieldName, false, validationMessage);
@@ -78,7 +78,7 @@ namespace TELTATRO.Messaging.UI.Components.Validators
                 // Several comma-separated expressions are allowed; empty entries such as a
                 // trailing comma are dropped. Every one must parse, and the first failure stops
                 // the check.
-                var cronExpressions = (Context.Data as RecurringJobConfiguration).CronExpression.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                var cronExpressions = job.CronExpression.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach(var exp in cronExpressions) 
                 {
@@ -87,15 +87,15 @@ namespace TELTATRO.Messaging.UI.Components.Validators
 
                     if (crontabSchedule == null)
                     {
-                        _messageStore.Add(identifier, $"Invalid cron expression");
-                        Context.ShowValidationMessage.Invoke(identifier.FieldName, false, $"Invalid cron expression");
+                        _messageStore.Add(identifier, "Invalid cron expression");
+                        Context.ShowValidationMessage.Invoke(identifier.FieldName, false, "Invalid cron expression");
                         return;
                     }
                 }
 
                 // With 3 tenants, 2 or 4 expressions fail here: every tenant takes one default
                 // expression or one expression each.
-                if (context.IsForAllTenant() && tenantCatalog.AllTenants.Count != cronExpressions.Length && cronExpressions.Length > 1)
+                if (job.IsForAllTenant() && tenantCatalog.AllTenants.Count != cronExpressions.Length && cronExpressions.Length > 1)
                 {
                     var validationMessage = $"Either provide only one default expression, or {tenantCatalog.AllTenants.Count} expressions (one per tenant) comma separated";
 
@@ -105,9 +105,9 @@ namespace TELTATRO.Messaging.UI.Components.Validators
                 }
 
                 // A single tenant takes one expression.
-                if (!context.IsForAllTenant() && cronExpressions.Length > 1)
+                if (!job.IsForAllTenant() && cronExpressions.Length > 1)
                 {
-                    var validationMessage = $"Provide only one expression!";
+                    var validationMessage = "Provide only one expression!";
 
                     _messageStore.Add(identifier, validationMessage);
                     Context.ShowValidationMessage.Invoke(identifier.FieldName, false, validationMessage);
