@@ -14,20 +14,17 @@ namespace TELTATRO.Messaging.SagaExecutionCoordinator.Hangfire.HangfireWaitingAc
         {
             // A new client per call uses the globally configured Hangfire job storage, so that
             // storage must be set up before any of these methods run.
-            var client = new BackgroundJobClient();
-            client.ChangeState(jobId, new SucceededState(result, latency, performanceDuration));
+            new BackgroundJobClient().ChangeState(jobId, new SucceededState(result, latency, performanceDuration));
         }
 
         public static void MarkAsFailed(string jobId, Exception exception)
         {
-            var client = new BackgroundJobClient();
-            client.ChangeState(jobId, new FailedState(exception));
+            new BackgroundJobClient().ChangeState(jobId, new FailedState(exception));
         }
 
         public static void MarkAsDeleted(string jobId)
         {
-            var client = new BackgroundJobClient();
-            client.Delete(jobId);
+            new BackgroundJobClient().Delete(jobId);
         }
     }
 }
