@@ -75,9 +75,9 @@ namespace TELTATRO.Messaging.AzureServiceBus.Publisher
             // publisher. A Topic type on any other class is rejected, since only the topic
             // configuration carries the topic name. All remaining configurations get a queue
             // publisher.
-            if (serviceMessagingConfiguration is TopicMessagingConfiguration topicConfiguration)
+            if (serviceMessagingConfiguration is TopicMessagingConfiguration topicMessagingConfiguration)
             {
-                return new AsbTopicMessagePublisher<TMessageBody>(_serviceBusConfiguration, topicConfiguration, _errorLogger, _retryBudget, _lifetimeToken);
+                return new AsbTopicMessagePublisher<TMessageBody>(_serviceBusConfiguration, topicMessagingConfiguration, _errorLogger, _retryBudget, _lifetimeToken);
             }
 
             if (serviceMessagingConfiguration.MessageExchangeType == MessageExchangeType.Topic)
